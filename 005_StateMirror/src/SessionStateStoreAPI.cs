@@ -1,0 +1,158 @@
+namespace StateMirror
+{
+    #region Using directives
+
+    using System;
+    using System.Threading;
+
+    #endregion
+
+    /// <summary>
+    /// Client-side entry points for fetching, saving, releasing and removing session items on the
+    /// state servers.
+    /// </summary>
+    public class SessionStateStoreAPI : CommonStoreAPI
+    {
+        #region Constructors
+
+        public SessionStateStoreAPI(ClusterClient client)
+            : base(client)
+        {
+            // Any nonzero registry value enables the local cache; it is on when the value is
+            // missing.
+            _useLocalCache = (int)RegistryHelper.GetValue(
+              @"SOFTWARE\Lansator\StateMirror\Client",
+              "UseLocalCache", 1) != 0;
+
+            // Defaults to 5000 when the registry value is missing.
+            _maxLockAge = (int)RegistryHelper.GetValue(
+              @"SOFTWARE\Lansator\StateMirror\Client",
+              "MaxLockAge", 5000);
+        }
+
+        #endregion
+
+        #region Methods
+
+        #region Local methods
+
+        public void GetItem(CommonItemWrapperBase itemWrapper, string id, bool exclusive)
+        {
+            _client.Tracer.Send(TracePriority.Low, "GetItem: {0} begin", id);
+
+            GetResult res = GetResult.InternalError;
+
+            // At most two attempts; only a dead selected server or a stolen item leads to the
+            // second one.
+            for (int i = 0; i < 2; i++) // retry the whole operation upon failure
+            {
+                // Check if server config changed and reconnect to new servers if necessary
+                _client.RefreshState();
+
+                Msg request = null;
+                Msg response = null;
+                res = GetItemInternal(itemWrapper, id, exclusive, out response, out request);
+
+                // Both messages are recycled on every attempt, before the result is checked, so
+                // none is held across a retry.
+                _client.RecycleRequest(response);
+                _client.RecycleRequest(request);
+
+                if (res != GetResult.SelectedServerDied &&
+                    res != GetResult.ItemStolen)
+                    break; // no retry needed
+
+                // Runs only when another attempt follows the failure, including after the last
+                // one.
+                Thread.Sleep(100); // allow sockets to initialize
+            }
+
+            _client.Tracer.Send(TracePriority.Low, "GetItem: {0} end", id);
+
+            // Only NoServers raises an error; other failures, including a second dead server or
+            // stolen item, return silently.
+            if (res == GetResult.NoServers)
+                throw new Exception(
+                  "Could not retrieve session state. Please ensure that at least one of the default StateMirror servers is available.");
+        }
+
+        public void ReleaseItem(string id, int lockCookie)
+        {
+            _client.Tracer.Send(TracePriority.Low, "ReleaseItem: {0}", id);
+
+            // Check if server config changed and reconnect to new servers if necessary
+            _client.RefreshState();
+
+            // Try to release the item
+            Msg request = _client.CreateRequest(RequestType.Release);
+            // The release goes to the servers and the local cache alike, so the cached copy does
+            // not keep a stale lock.
+            _client.AddRecp(request, SendFlag.ServersAndLocalCache);
+            request.DataWriter.Write(id);
+            request.DataWriter.Write(lockCookie);
+
+            // Release is a single call with no outer retry loop, unlike GetItem and SetItem.
+            _client.RetrySendMsg(request);
+
+            _client.RecycleRequest(request);
+        }
+
+        public void RemoveItem(string id, int lockCookie)
+        {
+            _client.Tracer.Send(TracePriority.Low, "RemoveItem: {0}", id);
+
+            // Check if server config changed and reconnect to new servers if necessary
+            _client.RefreshState();
+
+            // Try to remove the item
+            Msg request = _client.CreateRequest(RequestType.RemoveItem);
+            // Removal also reaches the local cache so it does not keep serving the deleted item.
+            _client.AddRecp(request, SendFlag.ServersAndLocalCache);
+            request.DataWriter.Write(id);
+            request.DataWriter.Write(lockCookie);
+
+            _client.RetrySendMsg(request);
+
+            _client.RecycleRequest(request);
+        }
+
+        public void SetItem(string id, CommonItemWrapperBase itemWrapper, bool inStorage)
+        {
+            _client.Tracer.Send(TracePriority.Low, "SetItem: {0} begin", id);
+
+            SetResult res = SetResult.InternalError;
+
+            for (int i = 0; i < 2; i++) // retry the whole operation upon failure
+            {
+                // Check if server config changed and reconnect to new servers if necessary
+                _client.RefreshState();
+
+                Msg request = null;
+                Msg response = null;
+                // The fourth argument is always true here.
+                res = SetItemInternal(id, itemWrapper, inStorage, true, out response, out request);
+                _client.RecycleRequest(response);
+                _client.RecycleRequest(request);
+
+                // Both the dead-servers and stolen-item results lead to one more attempt; every
+                // other result ends the loop.
+                if (res != SetResult.SelectedServersDied &&
+                    res != SetResult.ItemStolen)
+                    break; // no retry needed
+
+                Thread.Sleep(100); // allow sockets to initialize
+            }
+
+            _client.Tracer.Send(TracePriority.Low, "SetItem: {0} end", id);
+
+            // As in GetItem, only an unreachable server set is reported to the caller.
+            if (res == SetResult.NoServers)
+                throw new Exception(
+                  "Could not save session state info to StateMirror servers. Please ensure that at least one of the default StateMirror servers is available.");
+        }
+
+        #endregion Local methods
+
+        #endregion Methods
+    }
+}
