@@ -673,7 +673,7 @@ public class ClusterServer
         ItemManifest manifest = new ItemManifest();
 
         PacketHeader replyHeader = new PacketHeader(RequestType.IsHaveReply, requestId);
-        replyHeader.PacketLength = PacketHeader.SizeOf + ItemManifest.SizeOf;
+        replyHeader.PacketLength = PacketHeader.SizeOf + ItemManifest.ManifestLength;
 
         if (_itemStore.ContainsKey(itemId))
         {
@@ -728,7 +728,7 @@ public class ClusterServer
         ItemManifest manifest = new ItemManifest();
 
         PacketHeader replyHeader = new PacketHeader( RequestType.GetReply, requestId );
-        replyHeader.PacketLength = PacketHeader.SizeOf + ItemManifest.SizeOf;
+        replyHeader.PacketLength = PacketHeader.SizeOf + ItemManifest.ManifestLength;
 
         if (_itemStore.ContainsKey(itemId))
         {
@@ -787,7 +787,7 @@ public class ClusterServer
         ItemManifest manifest = new ItemManifest();
 
         PacketHeader replyHeader = new PacketHeader(RequestType.IsHaveReply, requestId);
-        replyHeader.PacketLength = PacketHeader.SizeOf + ItemManifest.SizeOf;
+        replyHeader.PacketLength = PacketHeader.SizeOf + ItemManifest.ManifestLength;
 
         if (_itemStore.ContainsKey(itemId))
         {
@@ -1002,7 +1002,7 @@ public class ClusterServer
 
             storedItems.Add(item);
 
-            header.PacketLength += ItemManifest.SizeOf;
+            header.PacketLength += ItemManifest.ManifestLength;
             header.PacketLength += 4; //length of serialized data
             header.PacketLength += item == null ? 0 : item.Data.Length; // data or empty
         }

@@ -32,7 +32,23 @@ namespace StateMirror
         // client -> server
         ClientHeartBeat = 106,
         // server -> client (udp only)
-        ChunkAck        = 107
+        ChunkAck        = 107,
+        // explorer -> server: unlike RejectItems, makes the server reject new items
+        RejectNewItems  = 108,
         #endregion
+        // server -> client replies: 200 + request
+        UpdateReply      = 200,
+        IsHaveReply      = 201,
+        GetReply         = 204,
+        GetIdsReply      = 211,
+        GetMultipleReply = 212,
+        // other names of the members above
+        IsPresent = IsHave, IsLockedPresent = Lock, SyncCookies = SyncLock, ResetAccessAge = Unlock,
+        LoadServerItemsInfo = GetIds, KillAllNonPermanent = RemoveAll, Flush = RemoveAll,
+        Delete = Remove, RemoveItem = Remove, ChunkAcknowledge = ChunkAck,
+        RequestSendTraceFromClient = ClientTrace, TraceMessage = ClientTrace,
+        RequestSendTraceFromService = ServerTrace, ServerMessage = ServerTrace,
+        StateServerHeartbeat = ServerHeartBeat, StateClientHeartbeat = ClientHeartBeat,
+        SetAcceptingItems = AcceptItems, SetRejectingItems = RejectNewItems
     };
 }

@@ -5,6 +5,7 @@ namespace StateMirror
     /// </summary>
     public enum TracerType
     {
-        Server = 0, Client = 1, Logger = 2
+        Server = 0, Client = 1, Logger = 2,
+        ServerTracer = Server, LoggerService = Logger, File = Logger
     }
 }
