@@ -35,6 +35,16 @@ namespace StateMirror.Tests
             Set(Settings.Common.RootKey, Settings.Common.ControlPort, basePort + 2);
         }
 
+        /// <summary>A client of the servers at the given addresses, with the cluster's ports.</summary>
+        public static ClusterClient StartClient(string servers, int basePort)
+        {
+            Cluster("127.0.0.1", basePort);
+            Set(Settings.Client.RootKey, Settings.Client.DefaultServers, servers);
+            ClusterClient client = new ClusterClient();
+            client.Initialize();
+            return client;
+        }
+
         /// <summary>A server started as the service starts it, with the given LocalIP.</summary>
         public static ClusterServer StartServer(string localIP, int basePort)
         {

@@ -30,7 +30,7 @@ namespace StateMirror
             {
                 Msg requestMsg = null;
                 Msg responseMsg = null;
-                setResult = SetItemInternal(ID, itemWrapper, inStorage, false, out requestMsg, out responseMsg);
+                setResult = SetItemInternal(ID, itemWrapper, inStorage, false, ref requestMsg, ref responseMsg);
                 // Both messages are recycled on every pass, so each retry builds fresh ones in
                 // SetItemInternal.
                 _client.RecycleRequest(requestMsg);

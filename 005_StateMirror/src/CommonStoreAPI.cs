@@ -454,7 +454,7 @@ namespace StateMirror {
 
          // The data is fetched only from the freshest holder.
          getReq = _client.CreateRequest(RequestType.Get);
-         getReq.AddRecp((System.Net.IPEndPoint)freshestRecp.RemoteIPEP);
+         getReq.AddRecp(new MsgRecipient(freshestRecp.RemoteIPEP));
 
          getReq.DataWriter.Write(id);
          sr = _client.RetrySendMsg(getReq);

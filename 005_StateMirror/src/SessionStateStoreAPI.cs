@@ -51,7 +51,7 @@ namespace StateMirror
 
                 Msg request = null;
                 Msg response = null;
-                res = GetItemInternal(itemWrapper, id, exclusive, out response, out request);
+                res = GetItemInternal(itemWrapper, id, exclusive, ref response, ref request);
 
                 // Both messages are recycled on every attempt, before the result is checked, so
                 // none is held across a retry.
@@ -130,7 +130,7 @@ namespace StateMirror
                 Msg request = null;
                 Msg response = null;
                 // The fourth argument is always true here.
-                res = SetItemInternal(id, itemWrapper, inStorage, true, out response, out request);
+                res = SetItemInternal(id, itemWrapper, inStorage, true, ref response, ref request);
                 _client.RecycleRequest(response);
                 _client.RecycleRequest(request);
 

@@ -21,6 +21,7 @@ namespace StateMirror
         string _remoteIPEP = string.Empty;
         byte[] _remoteAddressBytes;
         ushort _remotePort;
+        int _localIPEPHash;
         DateTime _connectTime;
 
         public TcpConnection(TraceSender tracer, ConnectionFlags flags)
@@ -63,6 +64,8 @@ namespace StateMirror
             _remoteIPEP = remote.ToString();
             _remoteAddressBytes = remote.Address.GetAddressBytes();
             _remotePort = (ushort)remote.Port;
+            IPEndPoint local = (IPEndPoint)socket.LocalEndPoint;
+            _localIPEPHash = IPUtils.GetAddressHash(local.Address.GetAddressBytes(), (ushort)local.Port);
             _connectTime = DateTime.UtcNow;
             _buffer.Count = 0;
             _socket = socket;
@@ -177,6 +180,12 @@ namespace StateMirror
         public int RemoteIPEPHash
         {
             get { return IPUtils.GetAddressHash(_remoteAddressBytes, _remotePort); }
+        }
+
+        /// <summary>The hash that the other end computes for this end as RemoteIPEPHash</summary>
+        public int LocalIPEPHash
+        {
+            get { return _localIPEPHash; }
         }
 
         public byte[] RemoteAddressBytes
