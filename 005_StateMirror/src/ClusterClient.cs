@@ -219,7 +219,6 @@ namespace StateMirror
                     TraceSender.Send(_tracer, TracePriority.Warning, "Connection to server {0} lost", remoteIPEP);
                     _connectionPool.Connections[remoteIPEP].Close();
                     _connectionPool.Connections.Remove(remoteIPEP);
-                    _failedServers[remoteIPEP] = Environment.TickCount;
                 }
 
                 foreach (string server in servers)

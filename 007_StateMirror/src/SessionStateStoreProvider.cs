@@ -116,6 +116,15 @@ namespace StateMirror
 
         private SessionStateStoreData DoGet(HttpContext context, string id, bool exclusive, out bool locked, out TimeSpan lockAge, out object lockId, out SessionStateActions actionFlags)
         {
+            // Mono's session module asks for the data of a request that has no session id yet.
+            if (id == null)
+            {
+                locked = false;
+                lockAge = TimeSpan.Zero;
+                lockId = null;
+                actionFlags = SessionStateActions.None;
+                return null;
+            }
             _client.RefreshState();
             SessionStateItemWrapper2 w = new SessionStateItemWrapper2();
             _api.GetItem(w, id, exclusive);
