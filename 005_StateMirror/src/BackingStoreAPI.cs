@@ -146,13 +146,13 @@ namespace StateMirror
                     _client.Tracer.Send(TracePriority.Error, "BackingStoreAPI:GetItemInternal: could not deserialize item from {0}, msgId {1}. {2}", recipient.RemoteIPEP, id, e.ToString());
                     return GetResult.InternalError;
                 }
+                result = GetResult.GotItem;
             }
             else if (sendResult == SendResult.NobodyAnswered)
             {
                 return GetResult.SelectedServerDied;
             }
-            // On success result is still InternalError, its starting value, so GetItem retries
-            // even after a good read.
+            // Any other send result leaves InternalError, its starting value.
             return result;
         }
 
@@ -236,6 +236,7 @@ namespace StateMirror
                     _client.Tracer.Send(TracePriority.Error, "BackingStoreAPI:GetMultipleItemsInternal: could not deserialize items from stream");
                     return GetResult.InternalError;
                 }
+                returnValue = GetResult.GotItem;
             }
             _client.Tracer.Send(TracePriority.MethodEntrance, "BackigStoreAPI:GetMultipleItemsInternal completed");
             return returnValue;
