@@ -114,6 +114,7 @@ namespace StateMirror
 			_bufferStream = new MemoryStream();
 			_bufferWriter = new StreamWriter(_bufferStream);
 			_flushThread = new Thread(new ThreadStart(FlushThreadProc));
+			_flushThread.Start();
 		}
 
 		/// <summary>
