@@ -117,15 +117,7 @@ namespace StateMirror.Tests
                 api.SetItem("both", Session("1", 20), false);
                 Assert.Equal(new[] { firstIPEP, secondIPEP }, Holders(api, "both"));
 
-                // ExplorerMonitor.SendCommand
-                UdpConnection conn = new UdpConnection(null, ConnectionFlags.Reader);
-                conn.Open("127.0.0.2", "127.0.0.1", port + 2);
-                PacketHeader pkt = new PacketHeader(RequestType.SetRejectingItems, 0);
-                pkt.PacketLength = 16;
-                System.IO.MemoryStream ms = new System.IO.MemoryStream(pkt.PacketLength);
-                PacketHeader.Serialize(pkt, new System.IO.BinaryWriter(ms));
-                conn.SendTo(ms, pkt.PacketLength, "127.0.0.2", 3000);
-                conn.Close();
+                new ExplorerMonitor().SendCommand("127.0.0.2", RequestType.SetRejectingItems);
 
                 WaitFor(delegate { client.RefreshState(); return !client.ConnectionPool.Connections[secondIPEP].AcceptsItems; }, 5000);
                 api.SetItem("new", Session("2", 20), false);

@@ -118,7 +118,6 @@ namespace StateMirror
 			this._numDeadServerTimeout.Name = "_numDeadServerTimeout";
 			this._numDeadServerTimeout.Size = new System.Drawing.Size(72, 21);
 			this._numDeadServerTimeout.TabIndex = 1;
-			this._numDeadServerTimeout.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
 			this._numDeadServerTimeout.Value = new System.Decimal(new int[] {
 			1,
 			0,
@@ -141,7 +140,6 @@ namespace StateMirror
 			this._numDeadClientTimeout.Name = "_numDeadClientTimeout";
 			this._numDeadClientTimeout.Size = new System.Drawing.Size(72, 21);
 			this._numDeadClientTimeout.TabIndex = 3;
-			this._numDeadClientTimeout.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
 			this._numDeadClientTimeout.Value = new System.Decimal(new int[] {
 			1,
 			0,
@@ -164,7 +162,6 @@ namespace StateMirror
 			this._numRefreshInterval.Name = "_numRefreshInterval";
 			this._numRefreshInterval.Size = new System.Drawing.Size(72, 21);
 			this._numRefreshInterval.TabIndex = 5;
-			this._numRefreshInterval.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
 			this._numRefreshInterval.Value = new System.Decimal(new int[] {
 			1,
 			0,

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.ComponentModel;
+using ServerTraceLevel = StateMirror.TracePriority;
 
 namespace StateMirror
 {
