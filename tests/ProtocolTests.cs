@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace StateMirror.Tests
@@ -62,7 +63,7 @@ namespace StateMirror.Tests
             Assert.Equal(RequestType.ChunkAcknowledge, hdr.Command);
             Assert.Equal(5, hdr.RequestId);
 
-            PacketBuffer partial = Buffer(64, first.Take(50));
+            PacketBuffer partial = Buffer(64, first.Take(50).ToArray());
             Assert.Null(partial.GetNextPacket());
             Assert.True(partial.Buffer.Length >= 116);
 
@@ -88,16 +89,6 @@ namespace StateMirror.Tests
             }
             pool.OrderConnections();
             Assert.Equal(new[] { 10, 30 }, pool.TopConnections.ConvertAll(delegate(ClientConnection c) { return c.LoadLevel; }).ToArray());
-        }
-    }
-
-    static class ByteArrays
-    {
-        public static byte[] Take(this byte[] bytes, int count)
-        {
-            byte[] part = new byte[count];
-            Array.Copy(bytes, part, count);
-            return part;
         }
     }
 }

@@ -185,7 +185,7 @@ namespace StateMirror
                 lock (_pendingRequests)
                     msg.RequestId = ++_lastRequestId;
                 if (msg.Recipients.Count > 0)
-                    SendChunks(msg, null);
+                    SendChunks(msg, false);
                 RecycleRequest(msg);
             }
             finally
@@ -399,7 +399,7 @@ namespace StateMirror
                 TickSpan sent = new TickSpan();
                 for (int attempt = 0; attempt < Settings.Common.MaxUdpSequenceAttempts; attempt++)
                 {
-                    if (!SendChunks(msg, attempt == 0 ? null : msg))
+                    if (!SendChunks(msg, attempt > 0))
                         return SendResult.Error;
                     lock (msg)
                     {
@@ -440,10 +440,10 @@ namespace StateMirror
 
         /// <summary>
         /// Sends the request body in chunks, each datagram naming the connections of the
-        /// recipients. Given the request to resend, only the recipients that have not answered get
+        /// recipients. On a resend, only the recipients that have not answered get
         /// the chunks that they have not acknowledged. False when a datagram could not be sent.
         /// </summary>
-        private bool SendChunks(Msg msg, Msg resend)
+        private bool SendChunks(Msg msg, bool resend)
         {
             List<int> hashes = new List<int>();
             List<MsgRecipient> recipients = new List<MsgRecipient>();
@@ -452,7 +452,7 @@ namespace StateMirror
                 foreach (MsgRecipient recp in msg.Recipients.Values)
                 {
                     ClientConnection conn;
-                    if (resend != null && recp.Status != MsgRecipientStatus.AwaitingResponse)
+                    if (resend && recp.Status != MsgRecipientStatus.AwaitingResponse)
                         continue;
                     if (!_connectionPool.Connections.TryGetValue(recp.RemoteIPEP, out conn) || conn.Status != ConnectionStatus.None)
                     {
@@ -474,7 +474,7 @@ namespace StateMirror
             BinaryWriter writer = new BinaryWriter(ms);
             for (int chunk = 0; chunk < chunkCount; chunk++)
             {
-                if (resend != null && chunkCount > 1 && IsAcknowledged(msg, recipients, chunk))
+                if (resend && chunkCount > 1 && IsAcknowledged(msg, recipients, chunk))
                     continue;
                 int offset = chunk * chunkLength;
                 int length = Math.Min(chunkLength, bodyLength - offset);

@@ -17,7 +17,7 @@ namespace StateMirror
         byte _versionHigh = (byte)CurrentProtocolVersion.High;
         byte _versionLow = (byte)CurrentProtocolVersion.Low;
 
-        public PacketHeader()
+        private PacketHeader()
         {
         }
 
