@@ -287,15 +287,14 @@ namespace StateMirror
                     ServerInfoForClient si = ServerInfoForClient.Deserialize(conn.Reader);
                     lock (_knownServers)
                         _knownServers[si.IPAddress] = si;
-                    ClientConnection serverConn;
+                    // A server's word on itself is current; what it says of the others is as old as their last heartbeat.
+                    if (si.IPAddress + ":" + _srv2CliPort != conn.RemoteIPEP)
+                        continue;
                     lock (_connectionPool)
                     {
-                        if (_connectionPool.Connections.TryGetValue(si.IPAddress + ":" + _srv2CliPort, out serverConn))
-                        {
-                            serverConn.LoadLevel = si.LoadLevel;
-                            serverConn.AcceptsItems = si.AcceptsItems;
-                            _connectionPool.OrderConnections();
-                        }
+                        conn.LoadLevel = si.LoadLevel;
+                        conn.AcceptsItems = si.AcceptsItems;
+                        _connectionPool.OrderConnections();
                     }
                 }
                 return;
