@@ -23,8 +23,7 @@ namespace StateMirror.Tests
             const int port = 27180;
             ClusterServer server = TestRegistry.StartServer("127.0.0.1", port);
             BackingStoreProvider store = StartStore(port);
-            DateTime now = DateTime.UtcNow;
-            DateTime expires = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, DateTimeKind.Utc).AddHours(1);
+            DateTime expires = DateTime.UtcNow.AddHours(1);
             try
             {
                 store.Add(new CacheItem("plain", "a value", CacheItemPriority.Normal, null));

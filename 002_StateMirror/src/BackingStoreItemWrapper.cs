@@ -45,7 +45,7 @@ namespace StateMirror
                     byte[] buffer = tempStream.GetBuffer();
                     using (DeflateStream compressionStream = new DeflateStream(stream, CompressionMode.Compress, true))
                     {
-                        compressionStream.Write(buffer, 0, buffer.Length);
+                        compressionStream.Write(buffer, 0, (int)tempStream.Length);
                     }
                 }
             }

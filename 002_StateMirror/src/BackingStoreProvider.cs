@@ -246,7 +246,7 @@ namespace StateMirror
 
                     DateTime t = absoluteExpiration.AbsoluteExpirationTime.ToLocalTime();
                     TimeSpan s = t - DateTime.Now;
-                    itemExpirationTime = (uint)s.TotalMilliseconds;
+                    itemExpirationTime = s.Ticks > 0 ? (uint)s.TotalMilliseconds : 0;
                 }
                 else
                 {

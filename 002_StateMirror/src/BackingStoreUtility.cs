@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
@@ -35,7 +36,7 @@ namespace StateMirror
                 if (absExpiration != null)
                 {
                     isAbsolute = true;
-                    expirationString = absExpiration.AbsoluteExpirationTime.ToString();
+                    expirationString = absExpiration.AbsoluteExpirationTime.ToString("o", CultureInfo.InvariantCulture);
                 }
                 else
                 {
@@ -82,7 +83,7 @@ namespace StateMirror
 
                 if (isAbsolute)
                 {
-                    DateTime expTime = DateTime.Parse(expString);
+                    DateTime expTime = DateTime.Parse(expString, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                     AbsoluteTime absExpiration = new AbsoluteTime(expTime);
                     expirations.Add(absExpiration);
                 }

@@ -301,7 +301,7 @@ namespace StateMirror
                     // keeps the shared stream usable for the CRC step.
                     using (DeflateStream deflateStream = new DeflateStream(stream, CompressionMode.Compress, true))
                     {
-                        deflateStream.Write(bytes, 0, bytes.Length);
+                        deflateStream.Write(bytes, 0, (int)memoryStream.Length);
                     }
                 }
 
