@@ -171,7 +171,9 @@ namespace StateMirror {
                resetAgeReq.Recipients = setReq.Recipients;
                resetAgeReq.DataWriter.Write(id);
 
-               switch (_client.RetrySendMsg(resetAgeReq)) {
+               SendResult resetResult = _client.RetrySendMsg(resetAgeReq);
+               _client.RecycleRequest(resetAgeReq);
+               switch (resetResult) {
                   case SendResult.Error: return SetResult.InternalError;
                   case SendResult.NobodyAnswered: return SetResult.SelectedServersDied;
                }
@@ -603,7 +605,7 @@ namespace StateMirror {
                if (!recps[i].Manifest.Present)
                   break;
 
-               if (setReq.Recipients.Count >= _client.ConnectionPool.MaxTopConnections) {
+               if (setReq.Recipients.Count < _client.ConnectionPool.MaxTopConnections) {
                   setReq.AddRecp(recps[i]);
                }
             }
@@ -622,7 +624,7 @@ namespace StateMirror {
 
             //compare the load levels
             if (recps[i].Manifest.LoadLevel * 1.25 < recps[j].Manifest.LoadLevel) {
-               if (setReq.Recipients.Count >= _client.ConnectionPool.MaxTopConnections) {
+               if (setReq.Recipients.Count < _client.ConnectionPool.MaxTopConnections) {
                   setReq.AddRecp(recps[i]);
                }
             }
