@@ -288,8 +288,8 @@ namespace StateMirror
           if (iD != null)
             iD.Dispose();
         }
+        _objects.Clear();
       }
-      _objects.Clear();
     }
 
     /// <summary>Store an object in the pool</summary>

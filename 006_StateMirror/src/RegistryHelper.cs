@@ -96,6 +96,7 @@ namespace StateMirror
       net.lpRemoteName = @"\\" + machineName;
       object ret = defaultValue;
 
+      RegistryKey baseKey = null;
       RegistryKey subKey = null;
       int res = 0;
       try
@@ -104,8 +105,8 @@ namespace StateMirror
         if (res != 0)
           throw new Exception("Cannot connect to remote machine.");
 
-        subKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, machineName)
-          .OpenSubKey(rootKeyName);
+        baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, machineName);
+        subKey = baseKey.OpenSubKey(rootKeyName);
 
         if (subKey != null)
           ret = subKey.GetValue(name, defaultValue);
@@ -125,6 +126,8 @@ namespace StateMirror
         {
           subKey.Close();
         }
+        if (baseKey != null)
+          baseKey.Close();
       }
 
       return ret;
@@ -159,6 +162,7 @@ namespace StateMirror
     static public void SetValue(string rootKeyName, string name, object val,
       string machineName, string remoteLogin, string remotePassword)
     {
+      RegistryKey baseKey = null;
       RegistryKey subKey = null;
       NETRESOURCE net;
       net = new NETRESOURCE();
@@ -173,8 +177,8 @@ namespace StateMirror
         if (res != 0)
           throw new Exception("Cannot connect to remote machine.");
 
-        subKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, machineName)
-          .OpenSubKey(rootKeyName, true); // we're after permission to write
+        baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, machineName);
+        subKey = baseKey.OpenSubKey(rootKeyName, true); // we're after permission to write
 
         if (subKey != null)
           subKey.SetValue(name, val);
@@ -192,6 +196,8 @@ namespace StateMirror
         {
           subKey.Close();
         }
+        if (baseKey != null)
+          baseKey.Close();
       }
 
     }

@@ -36,7 +36,7 @@ namespace StateMirror
             if (current < startTicks)
             {
                 // Environment.TickCount rolled over
-                return (uint)(int.MaxValue - startTicks + current - int.MinValue);
+                return (uint)(int.MaxValue - startTicks + current - int.MinValue + 1);
             }
             else
             {

@@ -476,8 +476,8 @@ namespace StateMirror
     public GenericCollection()
     {
       _objects = new Hashtable();
-      // A single enumerator is created once and shared. Every GetEnumerator call returns that same
-      // object.
+      // A single enumerator is shared. Reset and every GetEnumerator call take it anew, so it sees
+      // the items added since.
       _iEnum = _objects.Values.GetEnumerator();
     }
 
@@ -488,7 +488,7 @@ namespace StateMirror
 
     public void Reset()
     {
-      _iEnum.Reset();
+      _iEnum = _objects.Values.GetEnumerator();
     }
 
     public Object Current
@@ -498,6 +498,7 @@ namespace StateMirror
 
     public IEnumerator GetEnumerator()
     {
+      Reset();
       return _iEnum;
     }
 
