@@ -192,6 +192,14 @@ namespace StateMirror
 		/// </summary>
 		protected override void Dispose( bool disposing )
 		{
+			if (disposing)
+			{
+				_refreshTimer.Dispose();
+				if (_monitor != null)
+					_monitor.StopReceiving();
+				if (components != null)
+					components.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 
@@ -747,13 +755,15 @@ namespace StateMirror
 		{
 			// Saved as six comma-separated integers: X, Y, width, height, window state, splitter
 			// position; RestoreWindowPosition reads them in the same order, so both must change
-			// together.
+			// together. A minimized window is saved as it was before, in the normal state.
+			bool minimized = WindowState == FormWindowState.Minimized;
+			Rectangle bounds = minimized ? RestoreBounds : Bounds;
 			string res = String.Format("{0},{1},{2},{3},{4},{5}",
-				Location.X,
-				Location.Y,
-				Size.Width,
-				Size.Height,
-				(int)WindowState,
+				bounds.X,
+				bounds.Y,
+				bounds.Width,
+				bounds.Height,
+				(int)(minimized ? FormWindowState.Normal : WindowState),
 				_splitter.SplitPosition);
 
 			RegistryHelper.SetValue("SOFTWARE\\Lansator\\StateMirror\\Explorer", "WindowPosition", res);

@@ -63,6 +63,12 @@ namespace StateMirror
 			return true;
 		}
 
+		public void StopReceiving()
+		{
+			if (_ctrlConn != null)
+				_ctrlConn.Close();
+		}
+
 		public Hashtable Servers
 		{
 			get { return _servers; }
@@ -220,6 +226,7 @@ namespace StateMirror
 			BinaryWriter writer = new BinaryWriter(ms);
 			PacketHeader.Serialize(pkt, writer);
 			conn.SendTo(ms, pkt.PacketLength, ip, 3000);
+			conn.Close();
 		}
 	}
 }

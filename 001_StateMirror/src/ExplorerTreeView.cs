@@ -111,11 +111,13 @@ namespace StateMirror
 			try
 			{
 				FindForm().Cursor = Cursors.WaitCursor;
-				ServiceController sc = new ServiceController();
-				sc.MachineName = n.Key;
-				sc.ServiceName = "StateMirrorService";
-				if (sc.Status != ServiceControllerStatus.Stopped && sc.CanStop)
-					sc.Stop();
+				using(ServiceController sc = new ServiceController())
+				{
+					sc.MachineName = n.Key;
+					sc.ServiceName = "StateMirrorService";
+					if (sc.Status != ServiceControllerStatus.Stopped && sc.CanStop)
+						sc.Stop();
+				}
 				FindForm().Cursor = Cursors.Arrow;
 			}
 			catch(Exception ex)
@@ -904,10 +906,12 @@ namespace StateMirror
 			}
 			catch(Exception x)
 			{
-				System.Diagnostics.EventLog l = new System.Diagnostics.EventLog();
-				l.Source = "StateMirrorExplorer";
-				l.MachineName = ".";
-				l.WriteEntry(x.ToString(), System.Diagnostics.EventLogEntryType.Error);
+				using (System.Diagnostics.EventLog l = new System.Diagnostics.EventLog())
+				{
+					l.Source = "StateMirrorExplorer";
+					l.MachineName = ".";
+					l.WriteEntry(x.ToString(), System.Diagnostics.EventLogEntryType.Error);
+				}
 			}
 		}
 

@@ -392,6 +392,8 @@ namespace StateMirror
 			{
 				MessageBox.Show(ex.Message, Application.ProductName,
 				MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				// The dialog stays open, so the user can try again or cancel.
+				DialogResult = DialogResult.None;
 			}
 		}
 
