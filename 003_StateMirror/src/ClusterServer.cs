@@ -359,7 +359,7 @@ public class ClusterServer
         {
             TraceSender.Send(_tracer, TracePriority.ERROR,
                         "Set {0}: msgId={1}. LockCookie mismatch - existing lockId={2}, supplied lockId={3}. Item overwritten.",
-                        itemId, requestId, foundItem.Header.LockCookie, itemHdr.LockCookie);
+                        itemId, requestId, foundLockCookie, itemHdr.LockCookie);
         }
 
         TraceSender.Send(_tracer, TracePriority.DEBUG, 
@@ -890,13 +890,16 @@ public class ClusterServer
             {
                 PacketHeader replyHeader = new PacketHeader( RequestType.GetIdsReply, requestId );
                 PacketHeader.Serialize( replyHeader, writer );
-                writer.Write( _itemStore.Count );
-
-                foreach (string itemId in _itemStore.Keys)
+                lock (_itemStore)
                 {
-                    writer.Write( itemId );
-                    int itemLength = _itemStore[itemId].Data.Length;
-                    writer.Write( itemLength );
+                    writer.Write( _itemStore.Count );
+
+                    foreach (string itemId in _itemStore.Keys)
+                    {
+                        writer.Write( itemId );
+                        int itemLength = _itemStore[itemId].Data.Length;
+                        writer.Write( itemLength );
+                    }
                 }
                             
                 PacketHeader.FixPacketLength( writer, replyHeader );
@@ -1513,7 +1516,7 @@ public class ClusterServer
             {
                 if (conn.RemoteAddressBytes != null)
                 {
-                    ServerConnectionInfo ci = new ServerConnectionInfo(conn.RemoteAddressBytes, conn.RemotePort, (int)DateTime.UtcNow.Subtract(conn.ConnectTime).Minutes);
+                    ServerConnectionInfo ci = new ServerConnectionInfo(conn.RemoteAddressBytes, conn.RemotePort, (int)DateTime.UtcNow.Subtract(conn.ConnectTime).TotalMinutes);
                     serverInfo.Connections.Add( ci.IPAddressWithPort(), ci );
                 }
             }

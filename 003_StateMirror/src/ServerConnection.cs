@@ -61,7 +61,7 @@ namespace StateMirror
 				// Single chunk sequences just need to be removed.
 				seq.Clear();
 				_sequences.Remove(seq.RequestId);
-				if (seq.TotalChunks > 1) _seqPool.StoreObject(seq); else _shortSeqPool.StoreObject(seq);
+				if (seq.TotalChunks > 0) _seqPool.StoreObject(seq); else _shortSeqPool.StoreObject(seq);
 			}
 		}
 
