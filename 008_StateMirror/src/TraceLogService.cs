@@ -168,7 +168,7 @@ namespace StateMirror
 						}
 					}
 
-					_bufferStream.Position = 0;
+					_bufferStream.SetLength(0);
 				}
 			}
 		}
@@ -224,7 +224,10 @@ namespace StateMirror
 
 				conn.Open(clientSock);
 
-				_traceConnections.Add(clientIP.ToString(), conn);
+				lock (_traceConnections)
+				{
+					_traceConnections.Add(clientIP.ToString(), conn);
+				}
 
 				try
 				{
@@ -392,7 +395,7 @@ namespace StateMirror
 			StreamWriter writer = new StreamWriter(_file);
 			lock (_file)
 			{
-				writer.WriteLine(traceString);
+				writer.Write(traceString);
 				writer.Flush();					
 			}
 		}
