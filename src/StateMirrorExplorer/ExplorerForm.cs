@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
-using StateMirror;
 
 namespace StateMirror
 {
@@ -69,8 +68,8 @@ namespace StateMirror
 			InitializeComponent();
 
 			_eventLogger = new System.Diagnostics.EventLog();
-			_eventLogger.Source = "StateMirrorExplorer";
-			_eventLogger.MachineName = ".";
+			_eventLogger.Source = Settings.EventLog.EventSourceExplorer;
+			_eventLogger.MachineName = _localMachineIdentifier;
 
 			// Must run after InitializeComponent because it sets _splitter, which the designer
 			// code creates.
@@ -85,7 +84,7 @@ namespace StateMirror
 			_refreshTimer.Elapsed += new System.Timers.ElapsedEventHandler(RefreshTimerElapsed);
 			// The stored interval is in milliseconds; a missing value gives 1000, one refresh per
 			// second. The cast assumes the registry value is an integer.
-			_refreshTimer.Interval = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Explorer", "RefreshInterval", 1000 /* default */);
+			_refreshTimer.Interval = (int)RegistryHelper.GetValue(Settings.Explorer.RootKey, Settings.Explorer.RefreshInterval, Settings.Explorer.DefaultRefreshInterval);
 			_refreshTimer.Start();
 
 		} // constructor
@@ -110,7 +109,7 @@ namespace StateMirror
 				_refreshTimer.Interval = value;
 
 				// The new interval is persisted so the constructor picks it up on the next start.
-				RegistryHelper.SetValue("SOFTWARE\\Lansator\\StateMirror\\Explorer", "RefreshInterval", value);
+				RegistryHelper.SetValue(Settings.Explorer.RootKey, Settings.Explorer.RefreshInterval, value);
 			} // set
 		} // RefreshInterval
 
@@ -718,7 +717,7 @@ namespace StateMirror
 
 		#endregion Helper Functions
 
-		#region REF handlers
+		#region Other handlers
 
 		void OnOptions(object sender, System.EventArgs e)
 		{
@@ -766,7 +765,7 @@ namespace StateMirror
 				(int)(minimized ? FormWindowState.Normal : WindowState),
 				_splitter.SplitPosition);
 
-			RegistryHelper.SetValue("SOFTWARE\\Lansator\\StateMirror\\Explorer", "WindowPosition", res);
+			RegistryHelper.SetValue(Settings.Explorer.RootKey, Settings.Explorer.WindowPosition, res);
 		} // OnClosing
 
 		void RestoreWindowPosition()
@@ -778,7 +777,7 @@ namespace StateMirror
 				// On first run the value is empty and parsing throws; the catch then keeps the
 				// designer layout. Any malformed or short value likewise leaves only the fields
 				// set before the failing item.
-				str = (string)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Explorer", "WindowPosition", String.Empty);
+				str = (string)RegistryHelper.GetValue(Settings.Explorer.RootKey, Settings.Explorer.WindowPosition, String.Empty);
 
 				string[] items = str.Split(',');
 				Location = new Point(Int32.Parse(items[0]), Int32.Parse(items[1]));
@@ -787,9 +786,8 @@ namespace StateMirror
 				WindowState = (FormWindowState)Int32.Parse(items[4]);
 				_splitter.SplitPosition = Int32.Parse(items[5]);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				string s = ex.ToString();
 			} // catch
 		} // RestoreWindowPosition
 
@@ -829,6 +827,6 @@ namespace StateMirror
 				_treeView.OnServerSettings(sender, e);
 		} // OnServerSettings
 
-		#endregion REF handlers
+		#endregion Other handlers
     }
 }

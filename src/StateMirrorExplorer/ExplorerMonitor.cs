@@ -15,7 +15,7 @@ namespace StateMirror
 		private Hashtable _servers = new Hashtable();
 		private Hashtable _clients = new Hashtable();
 		private UdpConnection _ctrlConn = null;
-		private int		_ctrlPort = 7127;
+		private int		_ctrlPort = Settings.Common.DefaultCtrlPort;
 		private string _localIP = String.Empty;
 		
 		private AsyncCallback _ctrlReadCallback;
@@ -29,14 +29,14 @@ namespace StateMirror
 		{
 			// create event log
 			_eventLogger = new EventLog();
-			_eventLogger.Source = "StateMirrorExplorer";
+			_eventLogger.Source = Settings.EventLog.EventSourceExplorer;
 			_eventLogger.MachineName = _localMachineIdentifier;
 
 			// read control port number
-			_ctrlPort = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Common", "ControlPort", 7127);
+			_ctrlPort = (int)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Common.ControlPort, Settings.Common.DefaultCtrlPort);
 
 			// read local ip to listen on
-			_localIP = (string)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Common", "LocalIP", String.Empty);
+			_localIP = (string)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Common.LocalIP, String.Empty);
 			if (_localIP.Length == 0)
 			{
 				try
@@ -221,7 +221,7 @@ namespace StateMirror
 			UdpConnection conn = new UdpConnection(null, ConnectionFlags.Reader);
 			conn.Open(ip, _localIP, _ctrlPort);
 			PacketHeader pkt = new PacketHeader(cmd, 0);
-			pkt.PacketLength = 16;
+			pkt.PacketLength = PacketHeader.SizeOf;
 			MemoryStream ms = new MemoryStream(pkt.PacketLength);
 			BinaryWriter writer = new BinaryWriter(ms);
 			PacketHeader.Serialize(pkt, writer);

@@ -82,7 +82,7 @@ namespace StateMirror
 			}
 			else if (load < 25)
 			{
-				ImageIndex = 3;
+				ImageIndex = (int)TreeNodeType.StateServer;
 			}
 			else if (load < 50)
 			{
@@ -113,7 +113,7 @@ namespace StateMirror
 			_alive = alive;
 			if (_alive)
 			{
-				ImageIndex = 4;
+				ImageIndex = (int)TreeNodeType.WebServer;
 			}
 			else
 			{

@@ -33,7 +33,7 @@ namespace StateMirror
 				// Writes straight through to the registry on every assignment, so the value
 				// survives a restart and the constructor reads it back. Zero or a negative value
 				// makes every server look dead on the next refresh.
-				RegistryHelper.SetValue("SOFTWARE\\Lansator\\StateMirror\\Explorer", "DeadServerTimeout", _deadServerTimeout);
+				RegistryHelper.SetValue(Settings.Explorer.RootKey, Settings.Explorer.DeadServerTimeout, _deadServerTimeout);
 			}
 		}
 
@@ -51,7 +51,7 @@ namespace StateMirror
 			set 
 			{ 
 				_deadClientTimeout = value; 
-				RegistryHelper.SetValue("SOFTWARE\\Lansator\\StateMirror\\Explorer", "DeadClientTimeout", _deadClientTimeout);
+				RegistryHelper.SetValue(Settings.Explorer.RootKey, Settings.Explorer.DeadClientTimeout, _deadClientTimeout);
 			}
 		}
 		#endregion
@@ -201,8 +201,7 @@ namespace StateMirror
 			dlg.Text = Application.ProductName;
 			dlg.RemoteMachine = n.Key;
 
-			CredUIReturnCodes n2 = dlg.Show(this);
-			if (n2 == CredUIReturnCodes.NO_ERROR)
+			if (dlg.Show(this) == CredUIReturnCodes.NO_ERROR)
 			{
 				if (RegistryHelper.CheckRemoteRegistryAccess(dlg.RemoteMachine, dlg.RemoteLogin, dlg.RemotePassword))
 				{
@@ -271,23 +270,23 @@ namespace StateMirror
 					// with the image list order and with what SetAppearance assigns.
 					switch(n.ImageIndex)
 					{
-						case 1:
+						case (int)TreeNodeType.ServerRoot:
 							s = "StateMirror Servers";
 							break;
-						case 2:
+						case (int)TreeNodeType.ClientRoot:
 							s = "Web Servers";
 							break;
-						case 3:
+						case (int)TreeNodeType.StateServer:
 							s = "StateMirror Server";
 							break;
-						case 4:
+						case (int)TreeNodeType.WebServer:
 							s = "Web Server";
 							break;
-						case 5:
+						case (int)TreeNodeType.Client:
 							s = "StateMirror Client";
 							break;
-						case 6:
-						case 7:
+						case (int)TreeNodeType.ServerConnection:
+						case (int)TreeNodeType.ClientConnection:
 							s = "Connection";
 							break;
 						case 8:
@@ -404,7 +403,7 @@ namespace StateMirror
 			foreach (ExplorerTreeNode n in deletedNodes)
 			{
 				_serverRootNode.Nodes.Remove(n);
-                RemoveKnownServer("SOFTWARE\\Lansator\\StateMirror\\Explorer\\KnownStateServers", n.Key);
+                RemoveKnownServer(Settings.Explorer.KnownStateServersKey, n.Key);
 			}
 
 			lock(serverInfos)
@@ -422,7 +421,7 @@ namespace StateMirror
 						_serverRootNode.Nodes.Add(n);
 						// Every newly seen server is stored in the registry, so it shows up as
 						// inactive at the next start even if it never reports again.
-						SaveKnownServer("SOFTWARE\\Lansator\\StateMirror\\Explorer\\KnownStateServers", si.IPAddress, name);
+						SaveKnownServer(Settings.Explorer.KnownStateServersKey, si.IPAddress, name);
 						RefreshServerNode(n, si);
 					}
 				}
@@ -447,7 +446,7 @@ namespace StateMirror
             RegistryKey rk = null;
 			try
 			{
-				rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Lansator\\StateMirror\\Explorer\\KnownStateServers");
+				rk = Registry.LocalMachine.OpenSubKey(Settings.Explorer.KnownStateServersKey);
 			}
 			catch(Exception)
 			{}
@@ -482,7 +481,7 @@ namespace StateMirror
 			RegistryKey rk = null;
 			try
 			{
-				rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Lansator\\StateMirror\\Explorer\\KnownWebServers");
+				rk = Registry.LocalMachine.OpenSubKey(Settings.Explorer.KnownWebServersKey);
 			}
 			catch(Exception)
 			{}
@@ -575,22 +574,22 @@ namespace StateMirror
 				// Client nodes live one level below each web server node, grouped by the host part
 				// of the client id.
 				ArrayList deletedNodes = new ArrayList();
-				foreach (ExplorerTreeNode n2 in n.Nodes)
+				foreach (ExplorerTreeNode clientNode in n.Nodes)
 				{
-					ClientInfoForExplorer ci = (ClientInfoForExplorer)clientInfos[n2.Key];
+					ClientInfoForExplorer ci = (ClientInfoForExplorer)clientInfos[clientNode.Key];
 					if (ci == null)
 					{
-						deletedNodes.Add(n2);
+						deletedNodes.Add(clientNode);
 					}
 					else if (ci.IsDirty)
 					{
-						RefreshClientNode(n2, ci);
+						RefreshClientNode(clientNode, ci);
 					}
 				}
 
-				foreach (ExplorerTreeNode n2 in deletedNodes)
+				foreach (ExplorerTreeNode clientNode in deletedNodes)
 				{
-					n.Nodes.Remove(n2);
+					n.Nodes.Remove(clientNode);
 				}
 			}
 
@@ -606,18 +605,18 @@ namespace StateMirror
 						n = new ExplorerTreeNodeWebServer(name, ip);
 						n.Expand();
 						_clientRootNode.Nodes.Add(n);
-						SaveKnownServer("SOFTWARE\\Lansator\\StateMirror\\Explorer\\KnownWebServers", ip, name);
+						SaveKnownServer(Settings.Explorer.KnownWebServersKey, ip, name);
 					}
 
-					ExplorerTreeNode n2 = FindNodeByKey(n, ci.ClientId);
-					if (n2 != null)
+					ExplorerTreeNode clientNode = FindNodeByKey(n, ci.ClientId);
+					if (clientNode != null)
 						continue;
 
-					n2 = new ExplorerTreeNode(ci.ClientId, ci.ClientId, TreeNodeType.Client);
-					n2.Expand();
-					n.Nodes.Add(n2);
+					clientNode = new ExplorerTreeNode(ci.ClientId, ci.ClientId, TreeNodeType.Client);
+					clientNode.Expand();
+					n.Nodes.Add(clientNode);
 					
-					RefreshClientNode(n2, ci);
+					RefreshClientNode(clientNode, ci);
 				}
 			}
 
@@ -634,7 +633,7 @@ namespace StateMirror
 					if (n.MarkedForRemoval)
 					{
 						_clientRootNode.Nodes.RemoveAt(i);
-                        RemoveKnownServer("SOFTWARE\\Lansator\\StateMirror\\Explorer\\KnownWebServers", n.Key);
+                        RemoveKnownServer(Settings.Explorer.KnownWebServersKey, n.Key);
 					}
 					else if (n.Alive)
 					{
@@ -908,7 +907,7 @@ namespace StateMirror
 			{
 				using (System.Diagnostics.EventLog l = new System.Diagnostics.EventLog())
 				{
-					l.Source = "StateMirrorExplorer";
+					l.Source = Settings.EventLog.EventSourceExplorer;
 					l.MachineName = ".";
 					l.WriteEntry(x.ToString(), System.Diagnostics.EventLogEntryType.Error);
 				}
@@ -925,8 +924,7 @@ namespace StateMirror
 			ExplorerTreeNode sn;
 			if (e.Button == MouseButtons.Right)
 			{
-				TreeNode node = GetNodeAt(e.X, e.Y);
-				sn = (ExplorerTreeNode)node;
+				sn = (ExplorerTreeNode)GetNodeAt(e.X, e.Y);
 				if (sn == null)
 					return;
 
@@ -983,7 +981,7 @@ namespace StateMirror
 		private ContextMenu _ctxWebServerMenu;
 		private ImageList _treeImageList;
 		private System.ComponentModel.IContainer components;
-		private int _deadServerTimeout = 3000;
+		private int _deadServerTimeout = Settings.Explorer.DefaultDeadServerTimeout;
 		private int _deadClientTimeout = 3000;
 		ToolTip _toolTip = null;
 		#endregion
@@ -996,8 +994,8 @@ namespace StateMirror
 			_machineNames = new Hashtable();
 			// The registry values are the defaults that actually apply: 3000 ms for servers and
 			// 10000 ms for clients. The field initializers are replaced here.
-			_deadServerTimeout = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Explorer", "DeadServerTimeout", 3000);
-			_deadClientTimeout = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Explorer", "DeadClientTimeout", 10000);
+			_deadServerTimeout = (int)RegistryHelper.GetValue(Settings.Explorer.RootKey, Settings.Explorer.DeadServerTimeout, Settings.Explorer.DefaultDeadServerTimeout);
+			_deadClientTimeout = (int)RegistryHelper.GetValue(Settings.Explorer.RootKey, Settings.Explorer.DeadClientTimeout, Settings.Explorer.DefaultDeadClientTimeout);
 		}
 
 		private void InitializeTree()

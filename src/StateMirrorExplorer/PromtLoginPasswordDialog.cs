@@ -11,7 +11,7 @@ namespace StateMirror
 		/// The W entry point matches CharSet.Unicode, so the StringBuilders marshal as UTF-16.
 		/// </summary>
 		[DllImport("credui.dll", EntryPoint="CredUIPromptForCredentialsW", CharSet=CharSet.Unicode)]
-		private static extern CredUIReturnCodes CredUIPromptForCredentials(ref CREDUI_INFO creditUR,
+		private static extern CredUIReturnCodes CredUIPromptForCredentials(ref CREDUI_INFO credUIInfo,
 			string targetName,
 			IntPtr reserved1, 
 			int iError, 

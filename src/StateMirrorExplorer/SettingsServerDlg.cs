@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.ComponentModel;
-using ServerTraceLevel = StateMirror.TracePriority;
 
 namespace StateMirror
 {
@@ -257,7 +256,7 @@ namespace StateMirror
 				_numCachedObjectCopies.Value = (decimal)(
 					(int)RegistryHelper.GetValue(
 						"SOFTWARE\\Lansator\\StateMirror\\Client", 
-						"MaxTopConnections", 2, 
+						"MaxTopConnections", Settings.Client.DefaultMaxTopConnections, 
 						_remoteMachine, _remoteLogin, 
 						_remotePassword));
 
@@ -297,7 +296,7 @@ namespace StateMirror
 				_numLocalCacheCapacity.Value = (decimal)(
 					(int)RegistryHelper.GetValue(
 						"SOFTWARE\\Lansator\\StateMirror\\Client", 
-						"CacheCapacity", 1024, 
+						"CacheCapacity", Settings.Client.DefaultLocalCacheCapacity, 
 						_remoteMachine, _remoteLogin, 
 						_remotePassword));
 
@@ -319,7 +318,7 @@ namespace StateMirror
 				_cbxCompressItems.Checked = 
 					((int)RegistryHelper.GetValue(
 						"SOFTWARE\\Lansator\\StateMirror\\Client", 
-						"CompressItems", 0, 
+						"CompressItems", Settings.Client.DefaultCompressItems, 
 						_remoteMachine, _remoteLogin, 
 						_remotePassword)) == 
 						1;
@@ -332,7 +331,7 @@ namespace StateMirror
 			// Common
 			int traceLevel = (int)RegistryHelper.GetValue(
 						"SOFTWARE\\Lansator\\StateMirror\\Trace", 
-						"TraceLevel", (int)ServerTraceLevel.Warning, 
+						"TraceLevel", (int)TracePriority.Warning, 
 						_remoteMachine, _remoteLogin, 
 						_remotePassword);
 
@@ -340,25 +339,25 @@ namespace StateMirror
 			// Warning.
 			switch (traceLevel)
 			{
-				case (int)ServerTraceLevel.Critical:
+				case (int)TracePriority.Critical:
 					cbTraceLevel.SelectedIndex = 0;
                     break;
-				case (int)ServerTraceLevel.Error:
+				case (int)TracePriority.Error:
 					cbTraceLevel.SelectedIndex = 1;
                     break;
-				case (int)ServerTraceLevel.Warning:
+				case (int)TracePriority.Warning:
 					cbTraceLevel.SelectedIndex = 2;
                     break;
-				case (int)ServerTraceLevel.Info:
+				case (int)TracePriority.Info:
 					cbTraceLevel.SelectedIndex = 3;
                     break;
-				case (int)ServerTraceLevel.AdvancedInfo:
+				case (int)TracePriority.AdvancedInfo:
 					cbTraceLevel.SelectedIndex = 4;
                     break;
-				case (int)ServerTraceLevel.Verbose:
+				case (int)TracePriority.Verbose:
 					cbTraceLevel.SelectedIndex = 5;
                     break;
-				case (int)ServerTraceLevel.Debug:
+				case (int)TracePriority.Debug:
 					cbTraceLevel.SelectedIndex = 6;
                     break;
 			}		
@@ -481,31 +480,31 @@ namespace StateMirror
 			}
 
 			// Common
-			int traceLevel = (int)ServerTraceLevel.Warning;
+			int traceLevel = (int)TracePriority.Warning;
 			// Indices follow the order of cbTraceLevel.Items, and must mirror the switch in
 			// ReadSettings.
 			switch (cbTraceLevel.SelectedIndex)
 			{
 				case 0:
-					traceLevel = (int)ServerTraceLevel.Critical;
+					traceLevel = (int)TracePriority.Critical;
 					break;
 				case 1:
-					traceLevel = (int)ServerTraceLevel.Error;
+					traceLevel = (int)TracePriority.Error;
 					break;
 				case 2:
-					traceLevel = (int)ServerTraceLevel.Warning;
+					traceLevel = (int)TracePriority.Warning;
 					break;
 				case 3:
-					traceLevel = (int)ServerTraceLevel.Info;
+					traceLevel = (int)TracePriority.Info;
 					break;
 				case 4:
-					traceLevel = (int)ServerTraceLevel.AdvancedInfo;
+					traceLevel = (int)TracePriority.AdvancedInfo;
 					break;
 				case 5:
-					traceLevel = (int)ServerTraceLevel.Verbose;
+					traceLevel = (int)TracePriority.Verbose;
 					break;
 				case 6:
-					traceLevel = (int)ServerTraceLevel.Debug;
+					traceLevel = (int)TracePriority.Debug;
 					break;
 			}
 
