@@ -259,10 +259,10 @@ namespace StateMirror
 
         private void Initialize()
         {
-            _itemCacheTimeout = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Client", "DefaultExpirationTimeout", 20);
-            _maxPacketLength = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Common", "LoadMultipleBatchLength", 32768);
-            _getMultipleRetryCount = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Common", "GetMultipleRetryCount", 3);
-            _getMultipleThresholdPercent = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Common", "GetMultipleThresholdPercent", 90);
+            _itemCacheTimeout = (int)RegistryHelper.GetValue(Settings.Client.RootKey, Settings.Client.ExpirationTimeout, Settings.Client.DefaultExpirationTimeout);
+            _maxPacketLength = (int)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Common.LoadMultipleBatchLength, Settings.Common.DefaultLoadMultipleBatchLength);
+            _getMultipleRetryCount = (int)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Client.GetMultipleRetryCount, Settings.Client.DefaultGetMultipleRetryCount);
+            _getMultipleThresholdPercent = (int)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Client.GetMultipleThresholdPercent, Settings.Client.DefaultGetMultipleThresholdPercent);
         }
 
         private ServerLoadInfoQueue GetServersLoadInfo()

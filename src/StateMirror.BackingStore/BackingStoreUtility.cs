@@ -84,14 +84,12 @@ namespace StateMirror
                 if (isAbsolute)
                 {
                     DateTime expTime = DateTime.Parse(expString, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                    AbsoluteTime absExpiration = new AbsoluteTime(expTime);
-                    expirations.Add(absExpiration);
+                    expirations.Add(new AbsoluteTime(expTime));
                 }
                 else
                 {
                     TimeSpan ts = TimeSpan.FromTicks(long.Parse(expString));
-                    SlidingTime slideExp = new SlidingTime(ts);
-                    expirations.Add(slideExp);
+                    expirations.Add(new SlidingTime(ts));
                 }
             }
 
@@ -102,9 +100,8 @@ namespace StateMirror
 
             object data = SerializationUtility.ToObject(reader.ReadBytes((int)(dataLength - stream.Position + offset)));
 
-            CacheItem result = new CacheItem(key, data,
+            return new CacheItem(key, data,
                 cacheItemPriority, null, expirations.ToArray());
-            return result;
         }
     }
 }
