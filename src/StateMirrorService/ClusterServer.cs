@@ -35,15 +35,15 @@ public class ClusterServer
     private bool _isShutDown = false;
     private Dictionary<string, StoreItem> _itemStore;
     private int _lastStoreItemCount = 0;
-    private int _clientPort = 7126;
-    private int _ctrlPort = 7127;
-    private int _recvPort = 7125;
-    private string _mcastIP = "255.255.255.255";
-    private int _deadClientTimeout = 15000;
-    private int _deadServerTimeout = 3000;
-    private int _ackTimeout = 1000;
+    private int _clientPort = Settings.Common.DefaultSrv2CliPort;
+    private int _ctrlPort = Settings.Common.DefaultCtrlPort;
+    private int _recvPort = Settings.Common.DefaultCli2SrvPort;
+    private string _mcastIP = Settings.Common.DefaultBroadcastAddress;
+    private int _deadClientTimeout = Settings.Server.DefaultDeadClientTimeout;
+    private int _deadServerTimeout = Settings.Server.DefaultDeadServerTimeout;
+    private int _ackTimeout = Settings.Server.DefaultAckTimeout;
     private int _udpBufLen = 1472;
-    private int _heartBeatInterval = 1000;
+    private int _heartBeatInterval = Settings.Server.DefaultServerHeartBeatInterval;
     private ushort _loadLevel = 0;
     private PerformanceCounter _perfCounter;
     private Dictionary<string, ServerInfoForServer> _activeServers;
@@ -69,7 +69,7 @@ public class ClusterServer
                 }
                 catch (Exception ex)
                 {
-                    TraceSender.Send(_tracer, TracePriority.ERROR, MESSAGE_TPL_LICENSE_READ_FAILED, ex.Message);
+                    TraceSender.Send(_tracer, TracePriority.Error, MESSAGE_TPL_LICENSE_READ_FAILED, ex.Message);
                 }
             }
 
@@ -107,14 +107,13 @@ public class ClusterServer
 
     public void Initialize()
     {
-        _localIP = (string)RegistryHelper.GetValue(Constants.CommonRegKey, Constants.LocalIP, string.Empty);
+        _localIP = (string)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Common.LocalIP, string.Empty);
         if (string.IsNullOrEmpty(_localIP))
         {
             try
             {
                 // приходится определять единственный IP самому:
-                string strHostName = Dns.GetHostName();
-                _localIP = Dns.GetHostAddresses(strHostName)[0].ToString();
+                _localIP = Dns.GetHostAddresses(Dns.GetHostName())[0].ToString();
                 if (string.IsNullOrEmpty(_localIP))
                 {
                     throw new StateMirrorException("Cannot resolve local IP address, please specify what local IP address should be used.");
@@ -126,26 +125,22 @@ public class ClusterServer
             }
         }
 
-        string traceLoggerIP = null;
-        int tracePort = 7128;
-        int traceLevel = 3;
-        string traceEventLogMachine = "";
-        traceLoggerIP = (string)RegistryHelper.GetValue(Constants.TraceRegKey, Constants.TraceLoggerIP, null);
-        traceLevel = (int)RegistryHelper.GetValue(Constants.TraceRegKey, Constants.TraceLevel, 3);
-        traceEventLogMachine = (string)RegistryHelper.GetValue(Constants.TraceRegKey, Constants.TraceEventLogMachine, null);
-        tracePort = (int)RegistryHelper.GetValue(Constants.TraceRegKey, Constants.TracePort, 7128);
-        _tracer = new TraceSender(_localIP, TracerType.ServerTracer, traceLoggerIP, tracePort, traceEventLogMachine, traceLevel);
+        string traceLoggerIP = (string)RegistryHelper.GetValue(Settings.Trace.RootKey, Settings.Trace.TraceLoggerIP, null);
+        int traceLevel = (int)RegistryHelper.GetValue(Settings.Trace.RootKey, Settings.Trace.TraceLevel, Settings.Trace.DefaultTraceLevel);
+        string traceEventLogMachine = (string)RegistryHelper.GetValue(Settings.Trace.RootKey, Settings.Trace.TraceEventLogMachine, null);
+        int tracePort = (int)RegistryHelper.GetValue(Settings.Trace.RootKey, Settings.Trace.TracePort, Settings.Trace.DefaultTracePort);
+        _tracer = new TraceSender(_localIP, TracerType.Server, traceLoggerIP, tracePort, traceEventLogMachine, traceLevel);
         
-        _clientPort = (int)RegistryHelper.GetValue(Constants.CommonRegKey, Constants.Server2ClientPort, 7126);
-        _ctrlPort = (int)RegistryHelper.GetValue(Constants.CommonRegKey, Constants.ControlPort, 7127);
-        _recvPort = (int)RegistryHelper.GetValue(Constants.CommonRegKey, Constants.Client2ServerPort, 7125);
-        _mcastIP = (string)RegistryHelper.GetValue(Constants.CommonRegKey, Constants.BroadcastIPAddress, null);
+        _clientPort = (int)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Common.Srv2CliPort, Settings.Common.DefaultSrv2CliPort);
+        _ctrlPort = (int)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Common.ControlPort, Settings.Common.DefaultCtrlPort);
+        _recvPort = (int)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Common.Cli2SrvPort, Settings.Common.DefaultCli2SrvPort);
+        _mcastIP = (string)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Common.BroadcastIPAddress, null);
 
-        _ackTimeout = (int)RegistryHelper.GetValue(Constants.ServerRegKey, Constants.AckTimeout, 1000);
+        _ackTimeout = (int)RegistryHelper.GetValue(Settings.Server.RootKey, Settings.Server.AckTimeout, Settings.Server.DefaultAckTimeout);
 
         // UDP datagram size
-        int udpDatagramLength = (int)RegistryHelper.GetValue(Constants.CommonRegKey, Constants.UdpDatagramLength, 1500);
-        _udpBufLen = udpDatagramLength - 28;
+        int udpDatagramLength = (int)RegistryHelper.GetValue(Settings.Common.RootKey, Settings.Common.UdpDatagramLen, Settings.Common.DefaultUdpDatagramLen);
+        _udpBufLen = udpDatagramLength - Settings.Common.IpUdpHeaderLen;
 
         if (_udpBufLen > 32740)
         {
@@ -156,8 +151,8 @@ public class ClusterServer
 
         if (_mcastIP == null || _mcastIP.Length == 0)
         {
-            _mcastIP = "255.255.255.255";
-            TraceSender.Send(_tracer, TracePriority.WARNING, "Broadcast address setting not found, using default: {0}", _mcastIP);
+            _mcastIP = Settings.Common.DefaultBroadcastAddress;
+            TraceSender.Send(_tracer, TracePriority.Warning, "Broadcast address setting not found, using default: {0}", _mcastIP);
         }
 
         _heartBeatTickSpan = new TickSpan();
@@ -207,12 +202,12 @@ public class ClusterServer
 
         _registryMonitor = RegistryMonitor.InitializeRegistryMonitor( new EventHandler( OnRegChanged ) );
         
-        TraceSender.Send(_tracer, TracePriority.NOTICE, "Server started");
+        TraceSender.Send(_tracer, TracePriority.Info, "Server started");
     }
 
     public void ShutDown()
     {
-        TraceSender.Send(_tracer, TracePriority.NOTICE, "Shutdown in progress...");
+        TraceSender.Send(_tracer, TracePriority.Info, "Shutdown in progress...");
 
         _isShutDown = true;
 
@@ -253,7 +248,7 @@ public class ClusterServer
             _activeServers.Clear();
         }
 
-        TraceSender.Send(_tracer, TracePriority.NOTICE, "Shutdown complete");
+        TraceSender.Send(_tracer, TracePriority.Info, "Shutdown complete");
     }
 
     private void SendAck(RequestType reqType, ServerConnection conn, int requestId)
@@ -265,19 +260,18 @@ public class ClusterServer
         BinaryWriter writer = new BinaryWriter(ms);
         PacketHeader.Serialize(ackHdr, writer);
 
-        TraceSender.Send(_tracer, TracePriority.DEBUG, "Sending ACK, msgId {0}, cmd={1} to {2}",
+        TraceSender.Send(_tracer, TracePriority.Debug, "Sending ACK, msgId {0}, cmd={1} to {2}",
             requestId, reqType, conn.RemoteIPEP);
         if (!conn.BeginSend(ms, ackHdr.PacketLength, _ackTimeout))
         {
-            TraceSender.Send(_tracer, TracePriority.ERROR, "Sending ACK failed, msgId {0}, cmd={1} to {2}",
+            TraceSender.Send(_tracer, TracePriority.Error, "Sending ACK failed, msgId {0}, cmd={1} to {2}",
                 requestId, reqType, conn.RemoteIPEP);
         }
     }
 
     private void ProcessSetMsg(ServerConnection connection, int requestId)
     {
-        string l = "ClusterServer:ProcessSetMsg - Started.";
-        TraceSender.Send(_tracer, TracePriority.DEBUG, l);
+        TraceSender.Send(_tracer, TracePriority.Debug, "ClusterServer:ProcessSetMsg - Started.");
 
         // get the sequence
         BinaryReader reader;
@@ -291,7 +285,7 @@ public class ClusterServer
         }
         else
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "ProcessSetMsg from {0}: sequence with key {1} dosn't exists.",
+            TraceSender.Send(_tracer, TracePriority.Warning, "ProcessSetMsg from {0}: sequence with key {1} dosn't exists.",
                 connection.RemoteIPEP, requestId);
 
             return;
@@ -307,7 +301,7 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "Set {0} from {1}: could not deserialize item id and item header. {2}",
+            TraceSender.Send(_tracer, TracePriority.Warning, "Set {0} from {1}: could not deserialize item id and item header. {2}",
                 itemId, connection.RemoteIPEP, ex.ToString());
 
             return;
@@ -315,7 +309,7 @@ public class ClusterServer
 
         if (!_acceptsItems)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, 
+            TraceSender.Send(_tracer, TracePriority.Warning, 
                                     "Set {0} from {1}: client asked to save this itema regardless of the fact that this server does not accept items." +
                                     "Saving in progress.",
                                     itemId, connection.RemoteIPEP);
@@ -357,12 +351,12 @@ public class ClusterServer
         // lock cookie control
         if (foundItem != null && foundLockCookie != itemHdr.LockCookie)
         {
-            TraceSender.Send(_tracer, TracePriority.ERROR,
+            TraceSender.Send(_tracer, TracePriority.Error,
                         "Set {0}: msgId={1}. LockCookie mismatch - existing lockId={2}, supplied lockId={3}. Item overwritten.",
                         itemId, requestId, foundLockCookie, itemHdr.LockCookie);
         }
 
-        TraceSender.Send(_tracer, TracePriority.DEBUG, 
+        TraceSender.Send(_tracer, TracePriority.Debug, 
                                     "Set {0}: sending ack, msgId={1}. Item lockId={2}",
                                     itemId, requestId, itemHdr.LockCookie);
 
@@ -382,7 +376,7 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "UndoLock from {0}: could not deserialize item id. {1}",
+            TraceSender.Send(_tracer, TracePriority.Warning, "UndoLock from {0}: could not deserialize item id. {1}",
                 connection.RemoteIPEP, ex.ToString());
 
             return;
@@ -394,7 +388,7 @@ public class ClusterServer
         }
         else
         {
-            TraceSender.Send(_tracer, TracePriority.ERROR, "UndoLock {0} from {1}: failed, item not present", itemId,
+            TraceSender.Send(_tracer, TracePriority.Error, "UndoLock {0} from {1}: failed, item not present", itemId,
                 connection.RemoteIPEP);
         }
 
@@ -416,7 +410,7 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "Release {0} from {1}: could not deserialize item id and lock cookie. {2}",
+            TraceSender.Send(_tracer, TracePriority.Warning, "Release {0} from {1}: could not deserialize item id and lock cookie. {2}",
                 itemId, connection.RemoteIPEP, ex.ToString());
 
             return;
@@ -424,22 +418,22 @@ public class ClusterServer
 
         if (_itemStore.ContainsKey(itemId))
         {
-            StoreItem item = (StoreItem)_itemStore[itemId];
+            StoreItem item = _itemStore[itemId];
             if (item.Header.LockCookie == lockCookie)
             {
                 item.Header.Locked = false;
 
-                TraceSender.Send(_tracer, TracePriority.DEBUG, "Release {0} from {1}: ok", itemId, connection.RemoteIPEP);
+                TraceSender.Send(_tracer, TracePriority.Debug, "Release {0} from {1}: ok", itemId, connection.RemoteIPEP);
             }
             else
             {
-                TraceSender.Send(_tracer, TracePriority.INFO, "Release {0} from {1}: failed, existing lock cookie is {2}, supplied lock cookie is {3}",
+                TraceSender.Send(_tracer, TracePriority.AdvancedInfo, "Release {0} from {1}: failed, existing lock cookie is {2}, supplied lock cookie is {3}",
                     itemId, connection.RemoteIPEP, item.Header.LockCookie, lockCookie);
             }
         }
         else
         {
-            TraceSender.Send(_tracer, TracePriority.INFO, "Release {0} from {1}: ok, item not present", itemId, connection.RemoteIPEP);
+            TraceSender.Send(_tracer, TracePriority.AdvancedInfo, "Release {0} from {1}: ok, item not present", itemId, connection.RemoteIPEP);
         }
 
         SendAck( RequestType.Release, connection, requestId );
@@ -460,7 +454,7 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "SyncLock {0} from {1}: could not deserialize item id and lock cookie. {2}",
+            TraceSender.Send(_tracer, TracePriority.Warning, "SyncLock {0} from {1}: could not deserialize item id and lock cookie. {2}",
                 itemId, connection.RemoteIPEP, ex.ToString());
 
             return;
@@ -471,11 +465,11 @@ public class ClusterServer
             StoreItem item = _itemStore[itemId];
             item.Header.LockCookie = lockCookie;
 
-            TraceSender.Send(_tracer, TracePriority.DEBUG, "SyncLock {0} from {1}: ok", itemId, connection.RemoteIPEP);
+            TraceSender.Send(_tracer, TracePriority.Debug, "SyncLock {0} from {1}: ok", itemId, connection.RemoteIPEP);
         }
         else
         {
-            TraceSender.Send(_tracer, TracePriority.INFO, "SyncLock {0} from {1}: ok, item not present", itemId, connection.RemoteIPEP);
+            TraceSender.Send(_tracer, TracePriority.AdvancedInfo, "SyncLock {0} from {1}: ok, item not present", itemId, connection.RemoteIPEP);
         }
 
         SendAck(RequestType.Release, connection, requestId);
@@ -494,7 +488,7 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "Remove from {0}: could not deserialize item id. {1}", 
+            TraceSender.Send(_tracer, TracePriority.Warning, "Remove from {0}: could not deserialize item id. {1}", 
                 connection.RemoteIPEP, ex.ToString());
             return;
         }
@@ -511,7 +505,7 @@ public class ClusterServer
             }
             catch (Exception ex)
             {
-                TraceSender.Send(_tracer, TracePriority.WARNING,
+                TraceSender.Send(_tracer, TracePriority.Warning,
                     "Remove {0} from {1}: could not deserialize lock cookie. {2}", itemId, connection.RemoteIPEP, ex.ToString());
                 return;
             }
@@ -531,17 +525,17 @@ public class ClusterServer
                 {
                     _itemStore.Remove( itemId );
 
-                    TraceSender.Send(_tracer, TracePriority.DEBUG, "Remove {0} from {1}: ok", itemId, connection.RemoteIPEP);
+                    TraceSender.Send(_tracer, TracePriority.Debug, "Remove {0} from {1}: ok", itemId, connection.RemoteIPEP);
                 }
                 else
                 {
-                    TraceSender.Send(_tracer, TracePriority.INFO, "Remove {0} from {1}: failed, existing lock cookie is {2}, there is no such value amongst supplied {3} lock cookies",
+                    TraceSender.Send(_tracer, TracePriority.AdvancedInfo, "Remove {0} from {1}: failed, existing lock cookie is {2}, there is no such value amongst supplied {3} lock cookies",
                         itemId, connection.RemoteIPEP, item.Header.LockCookie, cookies.Count);
                 }
             }
             else
             {
-                TraceSender.Send(_tracer, TracePriority.DEBUG, "Remove {0} from {1}: ok, item not present", itemId, connection.RemoteIPEP);
+                TraceSender.Send(_tracer, TracePriority.Debug, "Remove {0} from {1}: ok, item not present", itemId, connection.RemoteIPEP);
             }
         }
 
@@ -550,22 +544,19 @@ public class ClusterServer
 
     private void ProcessResetTimeoutMsg(ServerConnection connection, int requestId)
     {
-        string l = "ClusterServer:ProcessResetTimeoutMsg - Started.";
-        TraceSender.Send(_tracer, TracePriority.DEBUG, l);
+        TraceSender.Send(_tracer, TracePriority.Debug, "ClusterServer:ProcessResetTimeoutMsg - Started.");
 
         ReceiveSequence sequence = connection.Sequences[requestId];
         if (sequence == null)
         {
-            l = string.Format("ClusterServer.ProcessResetTimeoutMsg - Unable to find receive sequence by ID: {0}", requestId);
-            TraceSender.Send(_tracer, TracePriority.ERROR, l);
+            TraceSender.Send(_tracer, TracePriority.Error, "ClusterServer.ProcessResetTimeoutMsg - Unable to find receive sequence by ID: {0}", requestId);
             return;
         }
 
         BinaryReader reader = sequence.SequenceReader;
         if (reader == null || !reader.BaseStream.CanRead)
         {
-            l = "ClusterServer:ProcessResetTimeoutMsg - Unable to instantate sequence reader.";
-            TraceSender.Send(_tracer, TracePriority.ERROR, l);
+            TraceSender.Send(_tracer, TracePriority.Error, "ClusterServer:ProcessResetTimeoutMsg - Unable to instantate sequence reader.");
             return;
         }
 
@@ -577,9 +568,8 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            l = string.Format("ClusterServer:ProcessResetTimeoutMsg - Request from {0}: could not deserialize item id." +
+            TraceSender.Send(_tracer, TracePriority.Warning, "ClusterServer:ProcessResetTimeoutMsg - Request from {0}: could not deserialize item id." +
                               "{2}Stack trace: {1}", connection.RemoteIPEP, ex.ToString(), Environment.NewLine);
-            TraceSender.Send(_tracer, TracePriority.WARNING, l);
 
             return;
         }
@@ -591,9 +581,8 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            l = string.Format("ClusterServer:ProcessResetTimeoutMsg - Request from {0}: couldn't deserialize item timeout, " +
+            TraceSender.Send(_tracer, TracePriority.Error, "ClusterServer:ProcessResetTimeoutMsg - Request from {0}: couldn't deserialize item timeout, " +
                               "item ID: {0}.{2}Stack trace: {1}.", connection.RemoteIPEP, ex.ToString(), Environment.NewLine);
-            TraceSender.Send(_tracer, TracePriority.ERROR, l);
 
             return;
         }
@@ -603,20 +592,17 @@ public class ClusterServer
             StoreItem item = _itemStore[itemId];
             item.Header.AccessTick = Environment.TickCount - timeout;
 
-            l = string.Format("ClusterServer:ProcessResetTimeoutMsg - Request {0} from {1}: processed successfully", itemId, connection.RemoteIPEP);
-            TraceSender.Send(_tracer, TracePriority.DEBUG, l);
+            TraceSender.Send(_tracer, TracePriority.Debug, "ClusterServer:ProcessResetTimeoutMsg - Request {0} from {1}: processed successfully", itemId, connection.RemoteIPEP);
         }
         else
         {
-            l = string.Format("ClusterServer:ProcessResetTimeoutMsg - Request {0} from {1}, succeeded, but item not found in storage.",
+            TraceSender.Send(_tracer, TracePriority.Debug, "ClusterServer:ProcessResetTimeoutMsg - Request {0} from {1}, succeeded, but item not found in storage.",
                 itemId, connection.RemoteIPEP);
-            TraceSender.Send(_tracer, TracePriority.DEBUG, l);
         }
 
         SendAck(RequestType.ResetTimeout, connection, requestId);
 
-        l = "ClusterServer:ProcessResetTimeoutMsg - Completed.";
-        TraceSender.Send(_tracer, TracePriority.DEBUG, l);
+        TraceSender.Send(_tracer, TracePriority.Debug, "ClusterServer:ProcessResetTimeoutMsg - Completed.");
     }
 
     private void ProcessUnlockMsg(ServerConnection connection, int requestId)
@@ -632,7 +618,7 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "Unlock from {0}: could not deserialize item id. {1}", 
+            TraceSender.Send(_tracer, TracePriority.Warning, "Unlock from {0}: could not deserialize item id. {1}", 
                 connection.RemoteIPEP, ex.ToString());
             return;
         }
@@ -643,11 +629,11 @@ public class ClusterServer
             item.Header.AccessTick = Environment.TickCount;
             item.Header.Locked = false;
 
-            TraceSender.Send(_tracer, TracePriority.DEBUG, "Unlock {0} from {1}: ok", itemId, connection.RemoteIPEP);
+            TraceSender.Send(_tracer, TracePriority.Debug, "Unlock {0} from {1}: ok", itemId, connection.RemoteIPEP);
         }
         else
         {
-            TraceSender.Send(_tracer, TracePriority.DEBUG, "Unlock {0} from {1}: ok, item not present", itemId, connection.RemoteIPEP);
+            TraceSender.Send(_tracer, TracePriority.Debug, "Unlock {0} from {1}: ok, item not present", itemId, connection.RemoteIPEP);
         }
 
         SendAck( RequestType.ResetTimeout, connection, requestId );
@@ -665,7 +651,7 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "IsHave from {0}: could not deserialize item id. {1}",
+            TraceSender.Send(_tracer, TracePriority.Warning, "IsHave from {0}: could not deserialize item id. {1}",
                 connection.RemoteIPEP, ex.ToString());
             return;
         }
@@ -677,15 +663,15 @@ public class ClusterServer
 
         if (_itemStore.ContainsKey(itemId))
         {
-            StoreItem item = (StoreItem)_itemStore[itemId];
+            StoreItem item = _itemStore[itemId];
             manifest.FillFromHeader( item.Header );
 
-            TraceSender.Send(_tracer, TracePriority.DEBUG, "IsHave {0} from {1}: ok, locked={2}, lockCookie={3}",
+            TraceSender.Send(_tracer, TracePriority.Debug, "IsHave {0} from {1}: ok, locked={2}, lockCookie={3}",
                 itemId, connection.RemoteIPEP, item.Header.Locked, item.Header.LockCookie);
         }
         else
         {
-            TraceSender.Send(_tracer, TracePriority.DEBUG, "IsHave {0} from {1}: ok, item not found", itemId, connection.RemoteIPEP);
+            TraceSender.Send(_tracer, TracePriority.Debug, "IsHave {0} from {1}: ok, item not found", itemId, connection.RemoteIPEP);
         }
 
         manifest.ServerAcceptsItems = _acceptsItems;
@@ -697,12 +683,12 @@ public class ClusterServer
         PacketHeader.Serialize( replyHeader, writer );
         ItemManifest.Serialize( manifest, writer );
         
-        TraceSender.Send(_tracer, TracePriority.DEBUG, "IsHave {0} from {1}: sending reply {2} bytes", 
+        TraceSender.Send(_tracer, TracePriority.Debug, "IsHave {0} from {1}: sending reply {2} bytes", 
             itemId, connection.RemoteIPEP, replyHeader.PacketLength );
 
         if (connection.BeginSend(ms, replyHeader.PacketLength, _ackTimeout) == false)
         {
-            TraceSender.Send(_tracer, TracePriority.ERROR, "IsHave {0} from {1}: failed, send error",
+            TraceSender.Send(_tracer, TracePriority.Error, "IsHave {0} from {1}: failed, send error",
                 itemId, connection.RemoteIPEP);
         }
     }
@@ -719,7 +705,7 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "Get from {0}: could not deserialize item id. {1}", 
+            TraceSender.Send(_tracer, TracePriority.Warning, "Get from {0}: could not deserialize item id. {1}", 
                 connection.RemoteIPEP, ex.ToString());
             return;
         }
@@ -732,17 +718,17 @@ public class ClusterServer
 
         if (_itemStore.ContainsKey(itemId))
         {
-            item = (StoreItem)_itemStore[itemId];
+            item = _itemStore[itemId];
             manifest.FillFromHeader( item.Header );
 
             replyHeader.PacketLength += item.Data.Length;
 
-            TraceSender.Send(_tracer, TracePriority.DEBUG, "Get {0} from {1}: ok, msgId={2}", 
+            TraceSender.Send(_tracer, TracePriority.Debug, "Get {0} from {1}: ok, msgId={2}", 
                 itemId, connection.RemoteIPEP, requestId);
         }
         else
         {
-            TraceSender.Send(_tracer, TracePriority.INFO, "Get {0} from {1}: failed, item not found", 
+            TraceSender.Send(_tracer, TracePriority.AdvancedInfo, "Get {0} from {1}: failed, item not found", 
                 itemId, connection.RemoteIPEP);
         }
 
@@ -759,7 +745,7 @@ public class ClusterServer
 
         if (connection.BeginSend(ms, replyHeader.PacketLength, _ackTimeout) == false)
         {
-            TraceSender.Send(_tracer, TracePriority.ERROR, "Get {0} from {1}: failed, send error", 
+            TraceSender.Send(_tracer, TracePriority.Error, "Get {0} from {1}: failed, send error", 
                 itemId, connection.RemoteIPEP);
         }
 
@@ -778,7 +764,7 @@ public class ClusterServer
         }
         catch (Exception ex)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, "Lock from {0}: could not deserialize item id. {1}", 
+            TraceSender.Send(_tracer, TracePriority.Warning, "Lock from {0}: could not deserialize item id. {1}", 
                 connection.RemoteIPEP, ex.ToString());
 
             return;
@@ -791,7 +777,7 @@ public class ClusterServer
 
         if (_itemStore.ContainsKey(itemId))
         {
-            StoreItem item = (StoreItem)_itemStore[itemId];
+            StoreItem item = _itemStore[itemId];
             manifest.FillFromHeader( item.Header );
 
             if (!manifest.AlreadyLocked)
@@ -804,12 +790,12 @@ public class ClusterServer
                 manifest.ExistingLockCookie = item.Header.LockCookie;
             }
 
-            TraceSender.Send(_tracer, TracePriority.DEBUG, "Lock {0} from {1}: ok, alreadyLocked={2}, lockAge={3}",
+            TraceSender.Send(_tracer, TracePriority.Debug, "Lock {0} from {1}: ok, alreadyLocked={2}, lockAge={3}",
                 itemId, connection.RemoteIPEP, manifest.AlreadyLocked, manifest.LockAge);
         }
         else
         {
-            TraceSender.Send(_tracer, TracePriority.DEBUG, "Lock {0} from {1}: ok, item not found", itemId, connection.RemoteIPEP);
+            TraceSender.Send(_tracer, TracePriority.Debug, "Lock {0} from {1}: ok, item not found", itemId, connection.RemoteIPEP);
         }
 
         manifest.ServerAcceptsItems = _acceptsItems;
@@ -821,12 +807,12 @@ public class ClusterServer
         PacketHeader.Serialize( replyHeader, writer );
         ItemManifest.Serialize( manifest, writer );
         
-        TraceSender.Send(_tracer, TracePriority.DEBUG, "Lock {0} from {1}: sending reply {2} bytes", 
+        TraceSender.Send(_tracer, TracePriority.Debug, "Lock {0} from {1}: sending reply {2} bytes", 
             itemId, connection.RemoteIPEP, replyHeader.PacketLength);
 
         if (connection.BeginSend( ms, replyHeader.PacketLength, _ackTimeout ) == false)
         {
-            TraceSender.Send(_tracer, TracePriority.ERROR, "Lock {0} from {1}: failed, send error",
+            TraceSender.Send(_tracer, TracePriority.Error, "Lock {0} from {1}: failed, send error",
                 itemId, connection.RemoteIPEP);
         }
     }
@@ -835,14 +821,14 @@ public class ClusterServer
     {
         _acceptsItems = true;
 
-        TraceSender.Send(_tracer, TracePriority.VERBOSE, "AcceptItems: ok, {0} items in store", _itemStore.Count);
+        TraceSender.Send(_tracer, TracePriority.Verbose, "AcceptItems: ok, {0} items in store", _itemStore.Count);
     }
 
     private void ProcessRejectItemsMsg(UdpConnection connection, PacketHeader pktHdr)
     {
         _acceptsItems = false;
 
-        TraceSender.Send(_tracer, TracePriority.NOTICE, "RejectItems: ok, {0} items in store", _itemStore.Count);
+        TraceSender.Send(_tracer, TracePriority.Info, "RejectItems: ok, {0} items in store", _itemStore.Count);
     }
 
     private void ProcessUpdateServersMsg(ServerConnection connection)
@@ -867,12 +853,12 @@ public class ClusterServer
 
         PacketHeader.FixPacketLength( writer, replyHeader );
 
-        TraceSender.Send(_tracer, TracePriority.DEBUG, "UpdateServers from {0}: sending reply",
+        TraceSender.Send(_tracer, TracePriority.Debug, "UpdateServers from {0}: sending reply",
             connection.RemoteIPEP);
 
         if (connection.BeginSend(ms, replyHeader.PacketLength, _ackTimeout) == false)
         {
-            TraceSender.Send(_tracer, TracePriority.ERROR, "UpdateServers: send failed"); 
+            TraceSender.Send(_tracer, TracePriority.Error, "UpdateServers: send failed"); 
         }
     }
 
@@ -882,7 +868,7 @@ public class ClusterServer
     private void ProcessGetIdsMsg(ServerConnection connection, int requestId)
     {
         TraceSender.Send( 
-            _tracer, TracePriority.DEBUG, 
+            _tracer, TracePriority.Debug, 
             "ClusterServer:ProcessGetIdsMsg from host {0} started", connection.RemoteIPEP );
         using (MemoryStream stream = new MemoryStream( 4096 ))
         {
@@ -904,15 +890,15 @@ public class ClusterServer
                             
                 PacketHeader.FixPacketLength( writer, replyHeader );
 
-                TraceSender.Send(_tracer, TracePriority.DEBUG, 
+                TraceSender.Send(_tracer, TracePriority.Debug, 
                 "ClusterServer:ProcessGetIdsMsg send response to host {0}", connection.RemoteIPEP );
                 if (!connection.BeginSend( stream, replyHeader.PacketLength, _ackTimeout ))
                 {
-                    TraceSender.Send(_tracer, TracePriority.ERROR, 
+                    TraceSender.Send(_tracer, TracePriority.Error, 
                     "ClusterServer:ProcessGetIdsMsg send failed for host: {0}", connection.RemoteIPEP );
                 }
 
-                TraceSender.Send(_tracer, TracePriority.DEBUG, 
+                TraceSender.Send(_tracer, TracePriority.Debug, 
                 "ClusterServer:ProcessGetIdsMsg completed for host {0}", connection.RemoteIPEP );
             }
         }
@@ -923,10 +909,10 @@ public class ClusterServer
     /// <param name="requestID">Request id</param>
     public void ProcessFlushMsg(ServerConnection connection, int requestID)
     {
-        TraceSender.Send(_tracer, TracePriority.DEBUG,
+        TraceSender.Send(_tracer, TracePriority.Debug,
             "ClusterServer:ProcessFlushMsg started. Request ID: {0}", requestID);
 
-        TraceSender.Send(_tracer, TracePriority.DEBUG,
+        TraceSender.Send(_tracer, TracePriority.Debug,
             "ClusterServer:ProcessFlushMsg flushing {0} items from store", _itemStore.Count);
 
         lock (_itemStore)
@@ -934,9 +920,9 @@ public class ClusterServer
             _itemStore.Clear();
         }
 
-        SendAck(RequestType.Flush, connection, requestID);
+        SendAck(RequestType.RemoveAll, connection, requestID);
 
-        TraceSender.Send(_tracer, TracePriority.DEBUG,
+        TraceSender.Send(_tracer, TracePriority.Debug,
             "ClusterServer:ProcessFulshMsg completed. Request ID: {0}", requestID);
     }
 
@@ -945,7 +931,7 @@ public class ClusterServer
     /// <param name="requestId">Request id</param>
     public void ProcessGetMultipleMsg(ServerConnection connection, int requestId)
     {
-        TraceSender.Send(_tracer, TracePriority.DEBUG,
+        TraceSender.Send(_tracer, TracePriority.Debug,
             "ClusterServer:ProcessGetMultipleMsg started");
         
         ReceiveSequence sequence = connection.Sequences[requestId];
@@ -961,7 +947,7 @@ public class ClusterServer
         }
         catch (Exception e)
         {
-            TraceSender.Send(_tracer, TracePriority.WARNING, 
+            TraceSender.Send(_tracer, TracePriority.Warning, 
                 "ClusterServer:ProcessGetMultipleMsg: could not deserialize number of requested items: {1} requested by {0}",
                 connection.RemoteIPEP, e.ToString());
             return;
@@ -976,7 +962,7 @@ public class ClusterServer
             }
             catch (Exception e)
             {
-                TraceSender.Send(_tracer, TracePriority.WARNING,
+                TraceSender.Send(_tracer, TracePriority.Warning,
                     "ClusterServer:ProcessGetMultipleMsg: could not deserialize current item id: {1} asked by {0}",
                     connection.RemoteIPEP, e.ToString());
                 return;
@@ -999,7 +985,7 @@ public class ClusterServer
             }
             else
             {
-                TraceSender.Send(_tracer, TracePriority.DEBUG,
+                TraceSender.Send(_tracer, TracePriority.Debug,
                     "ClusterServer:ProcessGetMultipleMsg - requested item {0} doesn't exists", id);
             }
 
@@ -1024,7 +1010,7 @@ public class ClusterServer
                 if (storedItem != null)
                 {
                     manifest.FillFromHeader(storedItem.Header);
-                    TraceSender.Send(_tracer, TracePriority.DEBUG,
+                    TraceSender.Send(_tracer, TracePriority.Debug,
                         "ClusterClient:ProcessGetMultipleMsg - OK, item id {0}, message id: {1}", storedItem.Id, requestId);
                 }
 
@@ -1039,16 +1025,15 @@ public class ClusterServer
             }
 
             PacketHeader.FixPacketLength(writer, header);
-            bool success = connection.BeginSend(outStream, header.PacketLength, 3000);
-            if (!success)
+            if (!connection.BeginSend(outStream, header.PacketLength, 3000))
             {
-                TraceSender.Send(_tracer, TracePriority.ERROR, 
+                TraceSender.Send(_tracer, TracePriority.Error, 
                     "ClusterServer:ProcessGetMultipleMsg send failed to remote host: {0}", connection.RemoteIPEP);
             }
         }
         catch (Exception e)
         {
-            TraceSender.Send(_tracer, TracePriority.ERROR,
+            TraceSender.Send(_tracer, TracePriority.Error,
                 "ClusterServer:ProcessGetMultipleMsg: Error occurs: {0}", e.ToString());
             return;
         }
@@ -1058,14 +1043,14 @@ public class ClusterServer
             outStream.Close();
         }
 
-        TraceSender.Send(_tracer, TracePriority.DEBUG,
+        TraceSender.Send(_tracer, TracePriority.Debug,
             "ClusterServer:ProcessGetMultipleMsg completed");
     }
 
     /// <summary>This threaad processes incoming connection request</summary>
     public void ListenerThreadProc()
     {
-        TraceSender.Send(_tracer, TracePriority.NOTICE, "Started listening");
+        TraceSender.Send(_tracer, TracePriority.Info, "Started listening");
 
         while (!_isShutDown)
         {
@@ -1085,8 +1070,8 @@ public class ClusterServer
             if (_serverConnections.ContainsKey(clientHash))
             {
                 clientSocket.Close();
-                TraceSender.Send(_tracer, TracePriority.INFO, "Client {0} asked for connection, but it is already there",
-                    clientEP.ToString());
+                TraceSender.Send(_tracer, TracePriority.AdvancedInfo, "Client {0} asked for connection, but it is already there",
+                    clientEP);
                 continue;
             }
 
@@ -1098,7 +1083,7 @@ public class ClusterServer
             }
         }
 
-        TraceSender.Send(_tracer, TracePriority.NOTICE, "Listener quits");
+        TraceSender.Send(_tracer, TracePriority.Info, "Listener quits");
     }
 
     /// <summary>Receive callback</summary>
@@ -1107,7 +1092,7 @@ public class ClusterServer
     {
         int numBytes = _recvConn.EndReceive( ar );
 
-        TraceSender.Send(_tracer, TracePriority.DEBUG, "ClientReadCallback: got {0} bytes", numBytes);
+        TraceSender.Send(_tracer, TracePriority.Debug, "ClientReadCallback: got {0} bytes", numBytes);
 
         while (numBytes > 0)
         {
@@ -1123,17 +1108,17 @@ public class ClusterServer
                 // Get ServerConnection to forward the request
 
                 ServerConnection correctConn = null;
-                ushort clientPort, clientPort2, numChunks, numChunks2;
+                ushort chunkIndex, chunkCount, fullChunkDataLen, hashCount;
                 try
                 {
-                    // client address is stored in stream header
-                    clientPort = _recvConn.Reader.ReadUInt16();
-                    clientPort2 = _recvConn.Reader.ReadUInt16();
-                    numChunks = _recvConn.Reader.ReadUInt16();
-                    numChunks2 = _recvConn.Reader.ReadUInt16();
+                    // chunk index and count, full chunk length and client hashes follow the header
+                    chunkIndex = _recvConn.Reader.ReadUInt16();
+                    chunkCount = _recvConn.Reader.ReadUInt16();
+                    fullChunkDataLen = _recvConn.Reader.ReadUInt16();
+                    hashCount = _recvConn.Reader.ReadUInt16();
 
-                    // address is resolved - read in loop to find right sequence
-                    for (ushort i = 0; i < numChunks2; ++i)
+                    // read the client hashes in loop to find right connection
+                    for (ushort i = 0; i < hashCount; ++i)
                     {
                         int clientHash = _recvConn.Reader.ReadInt32();
                         if (_serverConnections.ContainsKey(clientHash))
@@ -1142,14 +1127,14 @@ public class ClusterServer
                             correctConn = _serverConnections[clientHash];
 
                             // skip remaining lists
-                            _recvConn.Reader.BaseStream.Seek( 4 * (numChunks2 - i - 1), SeekOrigin.Current );
+                            _recvConn.Reader.BaseStream.Seek( 4 * (hashCount - i - 1), SeekOrigin.Current );
                             break;
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    TraceSender.Send(_tracer, TracePriority.WARNING, 
+                    TraceSender.Send(_tracer, TracePriority.Warning, 
                         "ClientReadCallback: could not deserialize chunk data {0}", e.ToString());
                         
                     _recvConn.BeginReceive( _clientReadCallback );
@@ -1161,8 +1146,8 @@ public class ClusterServer
                     correctConn.HeartbeatTickSpan.ResetToNow();
 
                     // все правильно - пакет нам, клиент тоже наш - добавляем chunk в нужную очередь!!!
-                    if (correctConn.AddChunk( _recvConn.Reader, numChunks, pktHdr.PacketLength - (int)_recvConn.Reader.BaseStream.Position, 
-                                              pktHdr.RequestId, clientPort, clientPort2 ))
+                    if (correctConn.AddChunk( _recvConn.Reader, fullChunkDataLen, pktHdr.PacketLength - (int)_recvConn.Reader.BaseStream.Position, 
+                                              pktHdr.RequestId, chunkIndex, chunkCount ))
                     {
                         if (IsLimitedFunctionality) Thread.Sleep( 200 );
 
@@ -1207,11 +1192,11 @@ public class ClusterServer
                             case RequestType.GetMultiple:
                                 ProcessGetMultipleMsg(correctConn, pktHdr.RequestId);
                                 break;
-                            case RequestType.Flush:
+                            case RequestType.RemoveAll:
                                 ProcessFlushMsg(correctConn, pktHdr.RequestId);
                                 break;
                             default:
-                                TraceSender.Send(_tracer, TracePriority.INFO, 
+                                TraceSender.Send(_tracer, TracePriority.AdvancedInfo, 
                                     "Unknown command from client {0}: {1}. Ignored.",
                                     correctConn.RemoteIPEP, pktHdr.Command);
                                 break;
@@ -1221,7 +1206,7 @@ public class ClusterServer
             }
             else
             {
-                TraceSender.Send(_tracer, TracePriority.VERBOSE, 
+                TraceSender.Send(_tracer, TracePriority.Verbose, 
                     "ClientReadCallback: wrong packet header version {0}.{1}. Ignored.",
                     pktHdr.VersionHigh, pktHdr.VersionLow);
             }
@@ -1251,7 +1236,7 @@ public class ClusterServer
         }
         catch (Exception e)
         {
-            TraceSender.Send(_tracer, TracePriority.ERROR, "Could not deserialize server heartbeat message from {0}. {1}",
+            TraceSender.Send(_tracer, TracePriority.Error, "Could not deserialize server heartbeat message from {0}. {1}",
                 conn.RemoteIPEP, e.ToString());
 
             return;
@@ -1268,7 +1253,7 @@ public class ClusterServer
                     _activeServers.Add( otherServerInfo.IPAddress, otherServerInfo );
                     otherServerInfo.LastHeartBeat = Environment.TickCount;
 
-                    TraceSender.Send(_tracer, TracePriority.NOTICE, "New active server detected: {0}, load={1}, items={2}",
+                    TraceSender.Send(_tracer, TracePriority.Info, "New active server detected: {0}, load={1}, items={2}",
                         otherServerInfo.IPAddress, otherServerInfo.LoadLevel, otherServerInfo.ItemsInStore);
                 }
             }
@@ -1290,7 +1275,7 @@ public class ClusterServer
         {
             if (!_isShutDown)
             {
-                TraceSender.Send(_tracer, TracePriority.INFO, 
+                TraceSender.Send(_tracer, TracePriority.AdvancedInfo, 
                     "CtrlReadCallback: EndReceive returns zero bytes, conn {0} marked as bad", 
                     conn.RemoteIPEP);
             }
@@ -1323,13 +1308,13 @@ public class ClusterServer
                         ProcessRejectItemsMsg( conn, pktHdr );
                         break;
                     default:
-                        TraceSender.Send(_tracer, TracePriority.ERROR, "CtrlReadCallback: unknown command {0}", pktHdr.Command);
+                        TraceSender.Send(_tracer, TracePriority.Error, "CtrlReadCallback: unknown command {0}", pktHdr.Command);
                         break;
                 }
             }
             else
             {
-                TraceSender.Send(_tracer, TracePriority.VERBOSE, "CtrlReadCallback: wrong packet header version {0}.{1} from {2}.Ignored",
+                TraceSender.Send(_tracer, TracePriority.Verbose, "CtrlReadCallback: wrong packet header version {0}.{1} from {2}.Ignored",
                     pktHdr.VersionHigh, pktHdr.VersionLow, conn.RemoteIPEP);
             }
             conn.ShiftBuffer( pktHdr.PacketLength );
@@ -1340,7 +1325,7 @@ public class ClusterServer
 
     public void ControlThreadProc()
     {
-        TraceSender.Send(_tracer, TracePriority.NOTICE, "Control thread proc started");
+        TraceSender.Send(_tracer, TracePriority.Info, "Control thread proc started");
 
         DateTime licenseCheckThreshold = DateTime.UtcNow;
 
@@ -1360,7 +1345,7 @@ public class ClusterServer
             Thread.Sleep( 100 );
         }
 
-        TraceSender.Send(_tracer, TracePriority.NOTICE, "Control thread proc exiting");
+        TraceSender.Send(_tracer, TracePriority.Info, "Control thread proc exiting");
     }
 
     private void DisconnectDeadClients()
@@ -1377,7 +1362,7 @@ public class ClusterServer
                 uint hbElapsed = conn.HeartbeatTickSpan.Elapsed;
                 if (hbElapsed > _deadClientTimeout)
                 {
-                    TraceSender.Send(_tracer, TracePriority.INFO, 
+                    TraceSender.Send(_tracer, TracePriority.AdvancedInfo, 
                         "Dead client detected: {0}, keeps silence for {1} ms. Disconnecting...",
                         conn.RemoteIPEP, hbElapsed);
                     toDisconnect.Add( conn );
@@ -1386,7 +1371,7 @@ public class ClusterServer
 
                 if (conn.Status == ConnectionStatus.Error)
                 {
-                    TraceSender.Send(_tracer, TracePriority.INFO, 
+                    TraceSender.Send(_tracer, TracePriority.AdvancedInfo, 
                         "Dead client detected: {0}, status was set to error. Disconnecting...",
                         conn.RemoteIPEP);
                     toDisconnect.Add( conn );
@@ -1422,7 +1407,7 @@ public class ClusterServer
                 uint hbElapsed = TickSpan.ElapsedFrom(otherServer.LastHeartBeat);
                 if (hbElapsed > _deadServerTimeout)
                 {
-                    TraceSender.Send(_tracer, TracePriority.INFO, "Dead server detected: {0}, keeps silence for {1} ms.",
+                    TraceSender.Send(_tracer, TracePriority.AdvancedInfo, "Dead server detected: {0}, keeps silence for {1} ms.",
                         otherServer.IPAddress, hbElapsed);
 
                     toRemove.Add(otherServer);
@@ -1443,8 +1428,7 @@ public class ClusterServer
 
     private void RemoveExpiredItems()
     {
-        string l = "ClusterServer:RemoveExpiredItems - Started.";
-        TraceSender.Send(_tracer, TracePriority.DEBUG, l);
+        TraceSender.Send(_tracer, TracePriority.Debug, "ClusterServer:RemoveExpiredItems - Started.");
         if (_expiredItemsTickSpan.Elapsed < 10000) return;
         _expiredItemsTickSpan.ResetToNow();
 
@@ -1452,9 +1436,8 @@ public class ClusterServer
         {
             _lastStoreItemCount = _itemStore.Count;
 
-            l = string.Format("ClusterServer:RemoveExpiredItems - Total items in storage: {0}.",
+            TraceSender.Send(_tracer, TracePriority.Info, "ClusterServer:RemoveExpiredItems - Total items in storage: {0}.",
                               _lastStoreItemCount);
-            TraceSender.Send(_tracer, TracePriority.NOTICE, l);
         }
 
         List<string> expiredItems = new List<string>();
@@ -1472,8 +1455,7 @@ public class ClusterServer
         if (expiredItems.Count != 0)
         {
             int count = expiredItems.Count;
-            l = string.Format("ClusterServer:RemoveExpiredItems - Removing {0} from storage.", count);
-            TraceSender.Send(_tracer, TracePriority.NOTICE, l);
+            TraceSender.Send(_tracer, TracePriority.Info, "ClusterServer:RemoveExpiredItems - Removing {0} from storage.", count);
 
             for (int i = 0; i < count; ++i)
             {
@@ -1484,8 +1466,7 @@ public class ClusterServer
                 }
             }
         }
-        l = "ClusterServer:RemoveExpiredItems - Completed.";
-        TraceSender.Send(_tracer, TracePriority.DEBUG, l);
+        TraceSender.Send(_tracer, TracePriority.Debug, "ClusterServer:RemoveExpiredItems - Completed.");
     }
 
     private void SendHeartBeat()
@@ -1539,20 +1520,20 @@ public class ClusterServer
         if (!IsLicensePresent)
         {
             IsLimitedFunctionality = true;
-            TraceSender.Send(_tracer, TracePriority.INFO, MESSAGE_LICENSE_NOT_FOUND);
+            TraceSender.Send(_tracer, TracePriority.AdvancedInfo, MESSAGE_LICENSE_NOT_FOUND);
             return;
         }
         
         if (IsLicenseExpired)
         {
             IsLimitedFunctionality = true;
-            TraceSender.Send(_tracer, TracePriority.INFO, MESSAGE_LICENSE_EXPIRED);
+            TraceSender.Send(_tracer, TracePriority.AdvancedInfo, MESSAGE_LICENSE_EXPIRED);
             return;
         }
         
         if (LicenseData.MaxServerCount < _activeServers.Count)
         {
-            TraceSender.Send(_tracer, TracePriority.INFO, MESSAGE_TPL_SERVERS_COUNT_EXCEEDS, _activeServers.Count,
+            TraceSender.Send(_tracer, TracePriority.AdvancedInfo, MESSAGE_TPL_SERVERS_COUNT_EXCEEDS, _activeServers.Count,
                              LicenseData.MaxServerCount);
         }
 
@@ -1573,10 +1554,10 @@ public class ClusterServer
 
     void OnRegChanged(object sender, EventArgs e)
     {
-        _deadClientTimeout = (int)RegistryHelper.GetValue(Constants.ServerRegKey, Constants.DeadClientTimeout, 15000);
-        _deadServerTimeout = (int)RegistryHelper.GetValue(Constants.ServerRegKey, Constants.DeadServerTimeout, 3000);
-        _heartBeatInterval = (int)RegistryHelper.GetValue(Constants.ServerRegKey, Constants.ServerHeartBeatInterval, 1000);
-        TraceSender.Send(_tracer, TracePriority.NOTICE, "Regitry settings trigger");
+        _deadClientTimeout = (int)RegistryHelper.GetValue(Settings.Server.RootKey, Settings.Server.DeadClientTimeout, Settings.Server.DefaultDeadClientTimeout);
+        _deadServerTimeout = (int)RegistryHelper.GetValue(Settings.Server.RootKey, Settings.Server.DeadServerTimeout, Settings.Server.DefaultDeadServerTimeout);
+        _heartBeatInterval = (int)RegistryHelper.GetValue(Settings.Server.RootKey, Settings.Server.ServerHeartBeatInterval, Settings.Server.DefaultServerHeartBeatInterval);
+        TraceSender.Send(_tracer, TracePriority.Info, "Regitry settings trigger");
     }
 }
 }

@@ -117,18 +117,18 @@ namespace StateMirror
 	{
 		public ReceiveSequence GetObject(int requestId)
 		{
-			ReceiveSequence old = (ReceiveSequence)base.GetObject();
+			ReceiveSequence sequence = (ReceiveSequence)base.GetObject();
 
-			if (old == null)
+			if (sequence == null)
 			{
-				old = new ReceiveSequence(requestId);
+				sequence = new ReceiveSequence(requestId);
 			}
 			else
 			{
-				old.Initialize(requestId);
+				sequence.Initialize(requestId);
 			}
 
-			return old;
+			return sequence;
 		}
 	}
 }

@@ -101,7 +101,7 @@ namespace StateMirror
 				if (totalPacketsInTheSequence == 1)
 				{
 					// Get a short sequene object.
-					seq = _shortSeqPool.GetObject(requestId) as ReceiveSequence;
+					seq = _shortSeqPool.GetObject(requestId);
 					_sequences.Add(requestId, seq);	// save it locally in the server connection
 
 					// this is the whole message (the only chunk)
@@ -128,7 +128,7 @@ namespace StateMirror
 				// in our cache under requestId.
 
 				// Get a sequence object.
-				seq = _seqPool.GetObject(requestId) as ReceiveSequence;
+				seq = _seqPool.GetObject(requestId);
 				_sequences.Add(requestId, seq);
 
 				seq.RequestLength = totalPacketsInTheSequence * fullChunkDataLen;
@@ -204,7 +204,7 @@ namespace StateMirror
 		{
 			// Compose the packet.
 
-			PacketHeader hdr = new PacketHeader(RequestType.ChunkAcknowledge, requestId);
+			PacketHeader hdr = new PacketHeader(RequestType.ChunkAck, requestId);
 			hdr.PacketLength = 20;
 
 			byte[] buf = new byte[hdr.PacketLength];
@@ -217,7 +217,7 @@ namespace StateMirror
 				// Send it.
 
 				if (!this.BeginSend(ms, hdr.PacketLength, 1000) && _tracer!=null)
-					_tracer.Send(TracePriority.Medium,"Sending chunk ACK failed, msgId {0}, cmd={1} to {2}, chunk {3}", requestId, RequestType.ChunkAcknowledge, this.RemoteIPEP, chunkIndex);
+					_tracer.Send(TracePriority.Warning,"Sending chunk ACK failed, msgId {0}, cmd={1} to {2}, chunk {3}", requestId, RequestType.ChunkAck, this.RemoteIPEP, chunkIndex);
 			}
 
 		}
