@@ -47,15 +47,15 @@ namespace StateMirror
                 switch (type)
                 {
                     case TracerType.Client:
-                        _log.Source = "StateMirrorClient";                      
+                        _log.Source = Settings.EventLog.EventSourceClient;                      
                         break;
 
                     case TracerType.Server:
-                        _log.Source = "StateMirrorService";
+                        _log.Source = Settings.EventLog.EventSourceServer;
                         break;
 
-                    case TracerType.LoggerService:
-                        _log.Source = "StateMirrorLoggerService";
+                    case TracerType.Logger:
+                        _log.Source = Settings.EventLog.EventSourceLogger;
                         break;
                 }
 
@@ -122,7 +122,7 @@ namespace StateMirror
             if (_log == null)
                 return;
 
-            // Alert and Warning both map to Warning, Error maps to Error, and anything else
+            // Critical and Warning both map to Warning, Error maps to Error, and anything else
             // becomes Information.
             EventLogEntryType entryType = EventLogEntryType.Error;
             switch (priority)
@@ -130,7 +130,7 @@ namespace StateMirror
                 case TracePriority.Error:
                     entryType = EventLogEntryType.Error;
                     break;
-                case TracePriority.Alert:
+                case TracePriority.Critical:
                 case TracePriority.Warning:
                     entryType = EventLogEntryType.Warning;
                     break;
@@ -194,10 +194,10 @@ namespace StateMirror
             switch (_type)
             {
                 case TracerType.Client:
-                    type = RequestType.RequestSendTraceFromClient;
+                    type = RequestType.ClientTrace;
                     break;
                 case TracerType.Server:
-                    type = RequestType.RequestSendTraceFromService;
+                    type = RequestType.ServerTrace;
                     break;
                 default:
                     return;
@@ -225,13 +225,12 @@ namespace StateMirror
                 // endpoint rather than the full exception.
                 if (sockEx.ErrorCode == 10061)
                 {
-                    string msg2 = String.Format(
-                        @"TraceSender: Couldn't esatblish connection with Trace Server by address: {0}", _conn.RemoteIPEP);
-                    WriteToEventLog(TracePriority.Alert, msg2);
+                    WriteToEventLog(TracePriority.Critical, String.Format(
+                        @"TraceSender: Couldn't esatblish connection with Trace Server by address: {0}", _conn.RemoteIPEP));
                 }
                 else
                 {
-                    WriteToEventLog(TracePriority.Alert, sockEx.ToString());
+                    WriteToEventLog(TracePriority.Critical, sockEx.ToString());
                 }
             }
         }
@@ -241,7 +240,7 @@ namespace StateMirror
             // Falls back to 3 when the value is absent; the cast throws if the stored value is not
             // an int.
             _priority = (int)RegistryHelper.GetValue(
-                "SOFTWARE\\Lansator\\StateMirror\\Trace", "TraceLevel", 3);
+                Settings.Trace.RootKey, Settings.Trace.TraceLevel, Settings.Trace.DefaultTraceLevel);
         }
     }
 }

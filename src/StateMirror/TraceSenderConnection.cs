@@ -9,7 +9,7 @@ namespace StateMirror
     public class TraceSenderConnection : TcpConnection
     {        
         TickSpan _reopenTick;        
-        int _reopenTimeout = 3 * 1000; // In ms.
+        int _reopenTimeout = Settings.Trace.DefaultTraceReconnectTimeout; // In ms.
         protected string _remoteIP = string.Empty;
         protected int _port = 0;
 
@@ -28,8 +28,8 @@ namespace StateMirror
             try
             {
                 // A missing or unreadable registry value keeps the 3000 ms default.
-                _reopenTimeout = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Trace",
-                    "TraceReconnectTimeout", 3 * 1000); // default is 3 sec.
+                _reopenTimeout = (int)RegistryHelper.GetValue(Settings.Trace.RootKey,
+                    Settings.Trace.TraceReconnectTimeout, Settings.Trace.DefaultTraceReconnectTimeout); // default is 3 sec.
             }
             catch (Exception)
             {
