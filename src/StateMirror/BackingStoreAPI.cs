@@ -22,7 +22,7 @@ namespace StateMirror
 
         public void AddItem(string ID, CommonItemWrapperBase itemWrapper, bool inStorage)
         {
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:AddItem {0} started", ID);
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:AddItem {0} started", ID);
             SetResult setResult = SetResult.InternalError;
             // Only SelectedServersDied and ItemStolen lead to another try, since they mean the
             // chosen servers changed under the request; every other result ends the loop at once.
@@ -37,7 +37,7 @@ namespace StateMirror
                 _client.RecycleRequest(responseMsg);
                 if (setResult != SetResult.SelectedServersDied && setResult != SetResult.ItemStolen)
                 {
-                    _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:AddItem {0} finished", ID);
+                    _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:AddItem {0} finished", ID);
                     break;
                 }
             }
@@ -46,21 +46,21 @@ namespace StateMirror
             // other failures, including a final SelectedServersDied, return without an error.
             if (setResult == SetResult.NoServers || setResult == SetResult.InternalError)
             {
-                _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:AddItem {0} finished", ID);
+                _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:AddItem {0} finished", ID);
                 throw new StateMirrorException("Could not save cache item to StateMirror servers. Please ensure that at least one of the default StateMirror servers is available.");
             }
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:AddItem {0} finished", ID);
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:AddItem {0} finished", ID);
         }
 
         public int GetItemsCount()
         {
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:GetItemsCount started");
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetItemsCount started");
             // query server to get item count
             ServerStoreItemInfoCollection itemFaresInfo = LoadAllServerItemsInfo();
             int returnValue = itemFaresInfo.Count;
 
             // return value
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:GetItemsCount completed. {0} item(s) obtained.", returnValue);
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetItemsCount completed. {0} item(s) obtained.", returnValue);
             return returnValue;
         }
 
@@ -70,7 +70,7 @@ namespace StateMirror
         /// </summary>
         public void GetItem(CommonItemWrapperBase itemWrapper, string id, string server)
         {
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:GetItem: {0} stated", id);
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetItem: {0} stated", id);
             GetResult getResult = GetResult.InternalError;
             for (int i = 0; i < RetryAttemptsNumber; i++)
             {
@@ -89,7 +89,7 @@ namespace StateMirror
                     break;
                 }
             }
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:GetItem: {0} completed", id);
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetItem: {0} completed", id);
             if (getResult == GetResult.NoServers)
             {
                 throw new Exception("Could not get cache item from StateMirror servers. Please ensure that at least one of the default StateMirror servers is available.");
@@ -102,7 +102,7 @@ namespace StateMirror
         /// </summary>
         private GetResult GetBackingItemInternal(CommonItemWrapperBase itemWrapper, string id, string server)
         {
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:GetItemInternal: {0} begin", id);
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetItemInternal: {0} begin", id);
             GetResult result = GetResult.InternalError;
             Msg requestMsg = _client.CreateRequest(RequestType.Get);
 
@@ -130,7 +130,7 @@ namespace StateMirror
                 // it, which the callers treat as worth retrying.
                 if (!recipient.Manifest.Present)
                 {
-                    _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStore:GetItemInternal: item {0} was stolen from sever: {1}", id, recipient.RemoteIPEP);
+                    _client.Tracer.Send(TracePriority.Verbose, "BackingStore:GetItemInternal: item {0} was stolen from sever: {1}", id, recipient.RemoteIPEP);
                     return GetResult.ItemStolen;
                 }
 
@@ -162,7 +162,7 @@ namespace StateMirror
         /// </summary>
         public void GetMultipleItems(CommonItemWrapperBase multipleWrapper, ReadOnlyCollection<string> itemIds, string server)
         {
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:GetMultipleItems: stated");
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetMultipleItems: stated");
             GetResult returnValue = GetResult.InternalError;
             for (int i = 0; i < RetryAttemptsNumber; i++)
             {
@@ -177,7 +177,7 @@ namespace StateMirror
                     break;
                 }
             }
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:GetMultipleItems: completed");
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetMultipleItems: completed");
             if (returnValue == GetResult.NoServers)
             {
                 throw new StateMirrorException("Could not get cache item from StateMirror servers. Please ensure that at least one of the default StateMirror servers is available.");
@@ -190,7 +190,7 @@ namespace StateMirror
         /// </summary>
         public GetResult GetMultipleItemsInternal(CommonItemWrapperBase multipleWrapper, ReadOnlyCollection<string> itemIds, string server)
         {
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:GetMultipleItemsInternal: started");
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetMultipleItemsInternal: started");
             GetResult returnValue = GetResult.InternalError;
             Msg requestMsg = _client.CreateRequest(RequestType.GetMultiple);
            
@@ -238,28 +238,28 @@ namespace StateMirror
                 }
                 returnValue = GetResult.GotItem;
             }
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackigStoreAPI:GetMultipleItemsInternal completed");
+            _client.Tracer.Send(TracePriority.Verbose, "BackigStoreAPI:GetMultipleItemsInternal completed");
             return returnValue;
         }
 
         public void RemoveAllItems()
         {
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:RemoveAllItems started");
-            Msg requestMsg = _client.CreateRequest(RequestType.KillAllNonPermanent);
-            // Both removal requests reach their recipients through the SendFlag.MMI selection.
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:RemoveAllItems started");
+            Msg requestMsg = _client.CreateRequest(RequestType.RemoveAll);
+            // Both removal requests reach their recipients through the SendFlag.SendToAll selection.
             // Their send results are not checked, so removal failures never surface to the caller.
-            _client.AddRecp(requestMsg, SendFlag.MMI);
+            _client.AddRecp(requestMsg, SendFlag.SendToAll);
             _client.RetrySendMsg(requestMsg);
             _client.RecycleRequest(requestMsg);
 
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:RemoveAllItems completed");
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:RemoveAllItems completed");
         }
 
         public void RemoveItem(string ID)
         {
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:RemoveItem with ID {0} started", ID);
-            Msg requestMsg = _client.CreateRequest(RequestType.Delete);
-            _client.AddRecp(requestMsg, SendFlag.MMI);
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:RemoveItem with ID {0} started", ID);
+            Msg requestMsg = _client.CreateRequest(RequestType.Remove);
+            _client.AddRecp(requestMsg, SendFlag.SendToAll);
 
             requestMsg.DataWriter.Write(ID);
             // A zero is written after the id as part of the Delete request body.
@@ -268,7 +268,7 @@ namespace StateMirror
             _client.RetrySendMsg(requestMsg);
 
             _client.RecycleRequest(requestMsg);
-            _client.Tracer.Send(TracePriority.MethodEntrance, "BackingStoreAPI:RemoveItem with ID {0} completed", ID);
+            _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:RemoveItem with ID {0} completed", ID);
         }
     }
 }

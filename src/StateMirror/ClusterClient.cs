@@ -311,7 +311,7 @@ namespace StateMirror
                 MsgRecipient recp = (MsgRecipient)msg.Recipients[conn.RemoteIPEP];
                 if (recp == null)
                     return;
-                if (hdr.Command == RequestType.ChunkAcknowledge)
+                if (hdr.Command == RequestType.ChunkAck)
                     recp.AckedChunks.Add(conn.Reader.ReadInt32());
                 else
                     recp.SetReply(conn.Reader.ReadBytes(hdr.PacketLength - PacketHeader.SizeOf));

@@ -30,15 +30,15 @@ namespace StateMirror {
       private void OnRegistryChanged(object sender, EventArgs e) {
 
          // Try reading registry values
-         _skipSavingIdenticalItems = ((int)RegistryHelper.GetValue(
-            @"SOFTWARE\Lansator\StateMirror\Client", "SkipSavingIdenticalItems", 1) == 0 ? false : true);
+         _skipSavingIdenticalItems = (int)RegistryHelper.GetValue(
+            Settings.Client.RootKey, Settings.Client.SkipSavingIdenticalItems, 1) != 0;
 
          // For the two flags any non-zero value means on.
-         _updateCacheOnGet = ((int)RegistryHelper.GetValue(
-            @"SOFTWARE\Lansator\StateMirror\Client", "UpdateCacheOnGet", 1) == 0 ? false : true);
+         _updateCacheOnGet = (int)RegistryHelper.GetValue(
+            Settings.Client.RootKey, Settings.Client.UpdateCacheOnGet, 1) != 0;
 
          int val = (int)RegistryHelper.GetValue(
-            @"SOFTWARE\Lansator\StateMirror\Client", "CompressItems", 0);
+            Settings.Client.RootKey, Settings.Client.CompressItems, Settings.Client.DefaultCompressItems);
 
          // Compression is on only for exactly 1, so a value of 2 leaves it off.
          isCompressItems = (val == 1);
@@ -60,14 +60,13 @@ namespace StateMirror {
       /// lockedWrongRecp stay null and the existence and lock checks below never fire.
       /// </summary>
       public SetResult SetItemInternal(string id, CommonItemWrapperBase itemWrapper, bool inStorage, bool sendIsHave, ref Msg checkReq, ref Msg setReq) {
-         _client.Tracer.Send(TracePriority.Detail, "SetItemInternal: {0} begin, lockId={1}", id, itemWrapper.LockCookie);
+         _client.Tracer.Send(TracePriority.Verbose, "SetItemInternal: {0} begin, lockId={1}", id, itemWrapper.LockCookie);
 
          //1. Send 'Is present' request OR use the check request from the arguments
          MsgRecipient freshestRecp = null, lockedWrongRecp = null;
          if (sendIsHave) {
-            checkReq = _client.CreateRequest(RequestType.IsPresent);
-            SendFlag opt = SendFlag.SendToAll;
-            _client.AddRecp(checkReq, opt);
+            checkReq = _client.CreateRequest(RequestType.IsHave);
+            _client.AddRecp(checkReq, SendFlag.SendToAll);
 
             checkReq.DataWriter.Write(id);
 
@@ -166,7 +165,7 @@ namespace StateMirror {
             // When every accepting holder reports one CRC and the new data has that same CRC, the
             // payload is not sent. Only the access age is reset on the chosen servers.
             if (!crcMismatchFound && hdr.Crc == existingCrc && _skipSavingIdenticalItems == true) {
-               Msg resetAgeReq = _client.CreateRequest(RequestType.ResetAccessAge);
+               Msg resetAgeReq = _client.CreateRequest(RequestType.Unlock);
                // The reset goes to exactly the servers chosen for the Set.
                resetAgeReq.Recipients = setReq.Recipients;
                resetAgeReq.DataWriter.Write(id);
@@ -195,14 +194,12 @@ namespace StateMirror {
       }
 
       public void ResetItemTimeout(string id, int timeoutDelta) {
-         string txt = String.Format("CommonStoreAPI.ResetItemTimeout: reseting timeout for item {0}, timeout delta: {1}", id, timeoutDelta);
-         TraceSender.Send(_client.Tracer, TracePriority.Detail, txt);
+         TraceSender.Send(_client.Tracer, TracePriority.Verbose, "CommonStoreAPI.ResetItemTimeout: reseting timeout for item {0}, timeout delta: {1}", id, timeoutDelta);
 
          // Sent to every server, and the send result is not checked.
          _client.RefreshState();
          Msg msg = _client.CreateRequest(RequestType.ResetTimeout);
-         SendFlag opt = SendFlag.SendToAll;
-         _client.AddRecp(msg, opt);
+         _client.AddRecp(msg, SendFlag.SendToAll);
 
          msg.DataWriter.Write(id);
          msg.DataWriter.Write(timeoutDelta);
@@ -210,8 +207,7 @@ namespace StateMirror {
          _client.RetrySendMsg(msg);
          _client.RecycleRequest(msg);
 
-         txt = String.Format("CommonStoreAPI.ResetItemTimeout: reseting timeout for item {0} completed.", id);
-         TraceSender.Send(_client.Tracer, TracePriority.Detail, txt);
+         TraceSender.Send(_client.Tracer, TracePriority.Verbose, "CommonStoreAPI.ResetItemTimeout: reseting timeout for item {0} completed.", id);
       }
 
       /// <summary>
@@ -324,7 +320,7 @@ namespace StateMirror {
          else {
             undoReq.DataWriter.Write(itemId);
             if (_client.RetrySendMsg(undoReq) != SendResult.EverybodyAnswered) {
-               _client.Tracer.Send(TracePriority.Warn, "SendUndoLock: {0} not all servers answered.", itemId);
+               _client.Tracer.Send(TracePriority.Warning, "SendUndoLock: {0} not all servers answered.", itemId);
             }
             _client.RecycleRequest(undoReq);
          }
@@ -335,7 +331,7 @@ namespace StateMirror {
       /// the wrapper gets the current lock holder's state.
       /// </summary>
       private void ProcessLockedRecp(string id, CommonItemWrapperBase itemWrapper, StateMirror.MsgRecipient lockedRecp, Msg checkReq) {
-         _client.Tracer.Send(TracePriority.Detail, "GetItem(Exclusive): locked items found, maybe UndoLock {0} required...", id);
+         _client.Tracer.Send(TracePriority.Verbose, "GetItem(Exclusive): locked items found, maybe UndoLock {0} required...", id);
 
          //Send UNDOLOCK directly because I know the lock cookie
          SendUndoLock(checkReq, id);
@@ -343,7 +339,7 @@ namespace StateMirror {
          // Only a lock older than _maxLockAge is released, and it is released with the cookie the
          // holder reported.
          if (lockedRecp.Manifest.LockAge > _maxLockAge) {
-            _client.Tracer.Send(TracePriority.Warn, "PrcocessLockedRecp: locked item {0} has been locked for {1} by {2}, lockCookie={3}. Sending Release...",
+            _client.Tracer.Send(TracePriority.Warning, "PrcocessLockedRecp: locked item {0} has been locked for {1} by {2}, lockCookie={3}. Sending Release...",
                id, lockedRecp.Manifest.LockAge, lockedRecp.RemoteIPEP, lockedRecp.Manifest.ExistingLockCookie);
 
             Msg removeReq = _client.CreateRequest(RequestType.Release);
@@ -353,7 +349,7 @@ namespace StateMirror {
             removeReq.DataWriter.Write(lockedRecp.Manifest.ExistingLockCookie);
 
             if (_client.RetrySendMsg(removeReq) != SendResult.EverybodyAnswered) {
-               _client.Tracer.Send(TracePriority.Warn, "PrcocessLockedRecp: Release {0} - not all servers answered.", id);
+               _client.Tracer.Send(TracePriority.Warning, "PrcocessLockedRecp: Release {0} - not all servers answered.", id);
             }
 
             _client.RecycleRequest(removeReq);
@@ -374,7 +370,7 @@ namespace StateMirror {
       /// already match are not contacted.
       /// </summary>
       private SendResult SyncLockCookies(string id, Msg checkReq, int bestLockCookie) {
-         Msg syncReq = _client.CreateRequest(RequestType.SyncCookies);
+         Msg syncReq = _client.CreateRequest(RequestType.SyncLock);
          foreach (MsgRecipient recp in checkReq.Recipients.Values) {
             if ((recp.Manifest != null) && (recp.Manifest.Present) && (recp.Manifest.ExistingLockCookie != bestLockCookie)) {
                syncReq.AddRecp(recp);
@@ -392,19 +388,18 @@ namespace StateMirror {
       }
 
       public GetResult GetItemInternal(CommonItemWrapperBase itemWrapper, string id, bool exclusive, ref Msg checkReq, ref Msg getReq) {
-         _client.Tracer.Send(TracePriority.Detail, "GetItemInternal: {0} begin", id);
+         _client.Tracer.Send(TracePriority.Verbose, "GetItemInternal: {0} begin", id);
 
          // Cleared first so that every early return leaves the wrapper marked as not present.
          itemWrapper.Present = false;
          itemWrapper.InnerObject = null;
 
          if (exclusive) {
-            checkReq = _client.CreateRequest(RequestType.IsLockedPresent);
+            checkReq = _client.CreateRequest(RequestType.Lock);
          } else {
-            checkReq = _client.CreateRequest(RequestType.IsPresent);
+            checkReq = _client.CreateRequest(RequestType.IsHave);
          }
-         SendFlag opt1 = SendFlag.SendToAll;
-         _client.AddRecp(checkReq, opt1);
+         _client.AddRecp(checkReq, SendFlag.SendToAll);
 
          checkReq.DataWriter.Write(id);
 
@@ -423,7 +418,7 @@ namespace StateMirror {
 
          //Means nobody has this item
          if (freshestRecp == null) {
-            _client.Tracer.Send(TracePriority.Warn, "GetItem: nobody has this item {0}", id);
+            _client.Tracer.Send(TracePriority.Warning, "GetItem: nobody has this item {0}", id);
             return GetResult.NoItem;
          }
 
@@ -431,7 +426,7 @@ namespace StateMirror {
          // changing cookies.
          if ((exclusive) && (lockedRecp != null)) {
             ProcessLockedRecp(id, itemWrapper, lockedRecp, checkReq);
-            _client.Tracer.Send(TracePriority.Detail, "GetItem: {0} end, item locked", id);
+            _client.Tracer.Send(TracePriority.Verbose, "GetItem: {0} end, item locked", id);
             return GetResult.ItemLocked;
          }
 
@@ -440,7 +435,7 @@ namespace StateMirror {
          if (isLockCookiesDiffer) {
             _client.Tracer.Send(TracePriority.Info, "GetItem {0}: lockCookies are out of sync. Synchronizing...", id);
             if (SyncLockCookies(id, checkReq, maxLockCookie) != SendResult.EverybodyAnswered) {
-               _client.Tracer.Send(TracePriority.Warn, "GetItem: {0} could not synchronize lock cookies.", id);
+               _client.Tracer.Send(TracePriority.Warning, "GetItem: {0} could not synchronize lock cookies.", id);
                return GetResult.CookieSyncError;
             }
          }
@@ -449,7 +444,7 @@ namespace StateMirror {
             // A cache hit needs the cached CRC to equal the freshest holder's CRC, so stale cached
             // data is not returned.
             if (GetItemFromLocalCache(itemWrapper, id, freshestRecp.Manifest)) {
-               _client.Tracer.Send(TracePriority.Detail, "GetItem: {0} end, item found in local cache", id);
+               _client.Tracer.Send(TracePriority.Verbose, "GetItem: {0} end, item found in local cache", id);
                return GetResult.GotItem;
             }
          }
@@ -462,7 +457,7 @@ namespace StateMirror {
          sr = _client.RetrySendMsg(getReq);
          if ((sr == SendResult.Error) || (sr == SendResult.NobodyAnswered)) {
             if (exclusive) {
-               _client.Tracer.Send(TracePriority.Warn, "GetItem(Exclusive): Get {0} command failed, maybe UndoLock required.", id);
+               _client.Tracer.Send(TracePriority.Warning, "GetItem(Exclusive): Get {0} command failed, maybe UndoLock required.", id);
                SendUndoLock(checkReq, id);
             } else {
                _client.Tracer.Send(TracePriority.Info, "GetItem: Get {0} command failed", id);
@@ -655,7 +650,7 @@ namespace StateMirror {
             remReq.DataWriter.Write(recp.Manifest.ExistingLockCookie);
          }
          if (_client.RetrySendMsg(remReq) != SendResult.EverybodyAnswered) {
-            _client.Tracer.Send(TracePriority.Warn, "RemoveExtraItems: not all servers answered.");
+            _client.Tracer.Send(TracePriority.Warning, "RemoveExtraItems: not all servers answered.");
          }
       }
       /// <summary>
@@ -664,9 +659,8 @@ namespace StateMirror {
       /// </summary>
       public ServerStoreItemInfoCollection LoadAllServerItemsInfo() {
          ServerStoreItemInfoCollection coll = new ServerStoreItemInfoCollection();
-         Msg getInfoReq = _client.CreateRequest(RequestType.LoadServerItemsInfo);
-         SendFlag opt = SendFlag.SendToAll;
-         _client.AddRecp(getInfoReq, opt);
+         Msg getInfoReq = _client.CreateRequest(RequestType.GetIds);
+         _client.AddRecp(getInfoReq, SendFlag.SendToAll);
          _client.RefreshState();
          SendResult sr = _client.RetrySendMsg(getInfoReq);
          // The send result is not checked. Servers that returned no data are simply skipped.

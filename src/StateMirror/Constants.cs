@@ -15,25 +15,6 @@ namespace StateMirror
         /// <summary>
         /// Private and not used by any other text here, so it cannot be reused outside this class.
         /// </summary>
-        // Registry key and value names, as Settings holds them.
-        public const string CommonRegKey = Settings.Common.RootKey;
-        public const string ServerRegKey = Settings.Server.RootKey;
-        public const string TraceRegKey = Settings.Trace.RootKey;
-        public const string LocalIP = Settings.Common.LocalIP;
-        public const string TraceLoggerIP = Settings.Trace.TraceLoggerIP;
-        public const string TraceLevel = Settings.Trace.TraceLevel;
-        public const string TraceEventLogMachine = Settings.Trace.TraceEventLogMachine;
-        public const string TracePort = Settings.Trace.TracePort;
-        public const string Server2ClientPort = Settings.Common.Srv2CliPort;
-        public const string ControlPort = Settings.Common.ControlPort;
-        public const string Client2ServerPort = Settings.Common.Cli2SrvPort;
-        public const string BroadcastIPAddress = Settings.Common.BroadcastIPAddress;
-        public const string AckTimeout = Settings.Server.AckTimeout;
-        public const string UdpDatagramLength = Settings.Common.UdpDatagramLen;
-        public const string DeadClientTimeout = Settings.Server.DeadClientTimeout;
-        public const string DeadServerTimeout = Settings.Server.DeadServerTimeout;
-        public const string ServerHeartBeatInterval = Settings.Server.ServerHeartBeatInterval;
-
         private const string NoServers = "Please ensure that at least one of the default StateMirror servers is available.";
     }
 }

@@ -8,9 +8,6 @@ namespace StateMirror
        /// </summary>
        SendToAll = 1,
        SendToTop = 2,
-       IncludeRejectingItems = 4,
-       // other names for sending to every server that may hold the item
-       MMI = SendToAll,
-       ServersAndLocalCache = SendToAll
+       IncludeRejectingItems = 4
     }
 }

@@ -21,13 +21,13 @@ namespace StateMirror
             // Any nonzero registry value enables the local cache; it is on when the value is
             // missing.
             _useLocalCache = (int)RegistryHelper.GetValue(
-              @"SOFTWARE\Lansator\StateMirror\Client",
-              "UseLocalCache", 1) != 0;
+              Settings.Client.RootKey,
+              Settings.Client.UseLocalCache, 1) != 0;
 
             // Defaults to 5000 when the registry value is missing.
             _maxLockAge = (int)RegistryHelper.GetValue(
-              @"SOFTWARE\Lansator\StateMirror\Client",
-              "MaxLockAge", 5000);
+              Settings.Client.RootKey,
+              Settings.Client.MaxLockAge, Settings.Client.DefaultMaxLockAge);
         }
 
         #endregion
@@ -38,7 +38,7 @@ namespace StateMirror
 
         public void GetItem(CommonItemWrapperBase itemWrapper, string id, bool exclusive)
         {
-            _client.Tracer.Send(TracePriority.Low, "GetItem: {0} begin", id);
+            _client.Tracer.Send(TracePriority.Verbose, "GetItem: {0} begin", id);
 
             GetResult res = GetResult.InternalError;
 
@@ -67,7 +67,7 @@ namespace StateMirror
                 Thread.Sleep(100); // allow sockets to initialize
             }
 
-            _client.Tracer.Send(TracePriority.Low, "GetItem: {0} end", id);
+            _client.Tracer.Send(TracePriority.Verbose, "GetItem: {0} end", id);
 
             // Only NoServers raises an error; other failures, including a second dead server or
             // stolen item, return silently.
@@ -78,7 +78,7 @@ namespace StateMirror
 
         public void ReleaseItem(string id, int lockCookie)
         {
-            _client.Tracer.Send(TracePriority.Low, "ReleaseItem: {0}", id);
+            _client.Tracer.Send(TracePriority.Verbose, "ReleaseItem: {0}", id);
 
             // Check if server config changed and reconnect to new servers if necessary
             _client.RefreshState();
@@ -87,7 +87,7 @@ namespace StateMirror
             Msg request = _client.CreateRequest(RequestType.Release);
             // The release goes to the servers and the local cache alike, so the cached copy does
             // not keep a stale lock.
-            _client.AddRecp(request, SendFlag.ServersAndLocalCache);
+            _client.AddRecp(request, SendFlag.SendToAll);
             request.DataWriter.Write(id);
             request.DataWriter.Write(lockCookie);
 
@@ -99,15 +99,15 @@ namespace StateMirror
 
         public void RemoveItem(string id, int lockCookie)
         {
-            _client.Tracer.Send(TracePriority.Low, "RemoveItem: {0}", id);
+            _client.Tracer.Send(TracePriority.Verbose, "RemoveItem: {0}", id);
 
             // Check if server config changed and reconnect to new servers if necessary
             _client.RefreshState();
 
             // Try to remove the item
-            Msg request = _client.CreateRequest(RequestType.RemoveItem);
+            Msg request = _client.CreateRequest(RequestType.Remove);
             // Removal also reaches the local cache so it does not keep serving the deleted item.
-            _client.AddRecp(request, SendFlag.ServersAndLocalCache);
+            _client.AddRecp(request, SendFlag.SendToAll);
             request.DataWriter.Write(id);
             request.DataWriter.Write(lockCookie);
 
@@ -118,7 +118,7 @@ namespace StateMirror
 
         public void SetItem(string id, CommonItemWrapperBase itemWrapper, bool inStorage)
         {
-            _client.Tracer.Send(TracePriority.Low, "SetItem: {0} begin", id);
+            _client.Tracer.Send(TracePriority.Verbose, "SetItem: {0} begin", id);
 
             SetResult res = SetResult.InternalError;
 
@@ -143,7 +143,7 @@ namespace StateMirror
                 Thread.Sleep(100); // allow sockets to initialize
             }
 
-            _client.Tracer.Send(TracePriority.Low, "SetItem: {0} end", id);
+            _client.Tracer.Send(TracePriority.Verbose, "SetItem: {0} end", id);
 
             // As in GetItem, only an unreachable server set is reported to the caller.
             if (res == SetResult.NoServers)
