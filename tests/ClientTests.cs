@@ -117,7 +117,7 @@ namespace StateMirror.Tests
                 api.SetItem("both", Session("1", 20), false);
                 Assert.Equal(new[] { firstIPEP, secondIPEP }, Holders(api, "both"));
 
-                new ExplorerMonitor().SendCommand("127.0.0.2", RequestType.SetRejectingItems);
+                new ExplorerMonitor().SendCommand("127.0.0.2", RequestType.RejectNewItems);
 
                 WaitFor(delegate { client.RefreshState(); return !client.ConnectionPool.Connections[secondIPEP].AcceptsItems; }, 5000);
                 api.SetItem("new", Session("2", 20), false);

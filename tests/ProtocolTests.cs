@@ -60,7 +60,7 @@ namespace StateMirror.Tests
             Assert.Equal(RequestType.GetReply, hdr.Command);
             buffer.ShiftBuffer(hdr.PacketLength);
             hdr = buffer.GetNextPacket();
-            Assert.Equal(RequestType.ChunkAcknowledge, hdr.Command);
+            Assert.Equal(RequestType.ChunkAck, hdr.Command);
             Assert.Equal(5, hdr.RequestId);
 
             PacketBuffer partial = Buffer(64, first.Take(50).ToArray());

@@ -194,10 +194,10 @@ namespace StateMirror
 					{
 						switch (pktHdr.Command)
 						{
-							case RequestType.StateServerHeartbeat:
+							case RequestType.ServerHeartBeat:
 								ProcessServerHeartBeat(conn, pktHdr);
 								break;
-							case RequestType.StateClientHeartbeat:
+							case RequestType.ClientHeartBeat:
 								ProcessClientHeartBeat(conn, pktHdr);
 								break;
 						}

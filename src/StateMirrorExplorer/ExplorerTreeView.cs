@@ -140,7 +140,7 @@ namespace StateMirror
 
 			// send accept items command
 			ExplorerMonitor monitor = ((ExplorerForm)FindForm()).Monitor;
-			monitor.SendCommand(sn.Key, RequestType.SetAcceptingItems);
+			monitor.SendCommand(sn.Key, RequestType.AcceptItems);
 		}
 
 		/// <summary>
@@ -156,7 +156,7 @@ namespace StateMirror
 
 			// send reject items command
 			ExplorerMonitor monitor = ((ExplorerForm)FindForm()).Monitor;
-			monitor.SendCommand(sn.Key, RequestType.SetRejectingItems);
+			monitor.SendCommand(sn.Key, RequestType.RejectNewItems);
 		}
 
 		/// <summary>
