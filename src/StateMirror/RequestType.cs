@@ -1,8 +1,8 @@
 namespace StateMirror
 {
     /// <summary>
-    /// Every member has an explicit number. Client requests use 0 to 13 and control messages use
-    /// 101 to 107, so new members must not reuse either range.
+    /// Every member has an explicit number. Client requests use 0 to 13, control messages use
+    /// 101 to 108 and replies 200 and up, so new members must not reuse these ranges.
     /// </summary>
     public enum RequestType {
         // client -> server
@@ -43,12 +43,6 @@ namespace StateMirror
         GetIdsReply      = 211,
         GetMultipleReply = 212,
         // other names of the members above
-        IsPresent = IsHave, IsLockedPresent = Lock, SyncCookies = SyncLock, ResetAccessAge = Unlock,
-        LoadServerItemsInfo = GetIds, KillAllNonPermanent = RemoveAll, Flush = RemoveAll,
-        Delete = Remove, RemoveItem = Remove, ChunkAcknowledge = ChunkAck,
-        RequestSendTraceFromClient = ClientTrace, TraceMessage = ClientTrace,
-        RequestSendTraceFromService = ServerTrace, ServerMessage = ServerTrace,
-        StateServerHeartbeat = ServerHeartBeat, StateClientHeartbeat = ClientHeartBeat,
-        SetAcceptingItems = AcceptItems, SetRejectingItems = RejectNewItems
+        TraceMessage = ClientTrace, ServerMessage = ServerTrace
     };
 }

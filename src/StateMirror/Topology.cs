@@ -37,20 +37,20 @@ namespace StateMirror
       _ipBytes = ipBytes;
       _port = port;
       if (isTop)
-        _clientConnFlags |= 0x1;
+        _clientConnFlags |= (byte)ClientConnectionFlags.Top;
       if (acceptsItems)
-        _clientConnFlags |= 0x2;
+        _clientConnFlags |= (byte)ClientConnectionFlags.AcceptsItems;
     }
 
     public bool Top
     {
-      get { return (_clientConnFlags & 0x1) != 0; }
+      get { return (_clientConnFlags & (byte)ClientConnectionFlags.Top) != 0; }
     }
 
     /// <summary>Indicates if the connection takes items</summary>
     public bool AcceptsItems
     {
-      get { return (_clientConnFlags & 0x2) != 0; }
+      get { return (_clientConnFlags & (byte)ClientConnectionFlags.AcceptsItems) != 0; }
     }
 
     public static void Serialize(ClientConnectionInfo o, BinaryWriter w)
@@ -283,13 +283,13 @@ namespace StateMirror
     /// </summary>
     public ServerInfoForClient()
     {
-      _versionHigh = 1;
-      _versionLow = 5;
+      _versionHigh = (byte)CurrentProtocolVersion.High;
+      _versionLow = (byte)CurrentProtocolVersion.Low;
     }
 
     public bool IsCurrentVersion()
     {
-      return _versionHigh == 1 && _versionLow == 5;
+      return _versionHigh == (byte)CurrentProtocolVersion.High && _versionLow == (byte)CurrentProtocolVersion.Low;
     }
 
     /// <summary>Version low byte</summary>

@@ -11,10 +11,6 @@ namespace StateMirror
         Info = 4,
         AdvancedInfo = 5,
         Verbose = 10,
-        Debug = 15,
-        // other names of the levels above
-        Alert = Critical, ERROR = Error, WARNING = Warning, Warn = Warning, Medium = Warning,
-        NOTICE = Info, INFO = AdvancedInfo, VERBOSE = Verbose, Detail = Verbose, Low = Verbose,
-        MethodEntrance = Verbose, DEBUG = Debug
+        Debug = 15
     };
 }

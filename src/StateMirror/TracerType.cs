@@ -6,6 +6,6 @@ namespace StateMirror
     public enum TracerType
     {
         Server = 0, Client = 1, Logger = 2,
-        ServerTracer = Server, LoggerService = Logger, File = Logger
+        File = Logger
     }
 }
