@@ -7,9 +7,9 @@ namespace StateMirror.Tests
 {
     public class ClientTests
     {
-        static SessionStateItemWrapper2 Session(string value, int minutes)
+        static SessionStateItemWrapper Session(string value, int minutes)
         {
-            SessionStateItemWrapper2 w = new SessionStateItemWrapper2();
+            SessionStateItemWrapper w = new SessionStateItemWrapper();
             SessionStateItemCollection items = new SessionStateItemCollection();
             items["value"] = value;
             w.InnerObject = new SessionStateStoreData(items, null, minutes);
@@ -17,14 +17,14 @@ namespace StateMirror.Tests
             return w;
         }
 
-        static string Value(SessionStateItemWrapper2 w)
+        static string Value(SessionStateItemWrapper w)
         {
             return (string)((SessionStateStoreData)w.InnerObject).Items["value"];
         }
 
-        static SessionStateItemWrapper2 Get(SessionStateStoreAPI api, string id, bool exclusive)
+        static SessionStateItemWrapper Get(SessionStateStoreAPI api, string id, bool exclusive)
         {
-            SessionStateItemWrapper2 w = new SessionStateItemWrapper2();
+            SessionStateItemWrapper w = new SessionStateItemWrapper();
             api.GetItem(w, id, exclusive);
             return w;
         }
@@ -48,15 +48,15 @@ namespace StateMirror.Tests
                 api.SetItem("s1", Session("hello", 20), false);
                 Assert.Equal("hello", Value(Get(api, "s1", false)));
 
-                SessionStateItemWrapper2 first = Get(api, "s1", true);
+                SessionStateItemWrapper first = Get(api, "s1", true);
                 Assert.True(first.Present);
                 Assert.False(first.Locked);
-                SessionStateItemWrapper2 second = Get(api, "s1", true);
+                SessionStateItemWrapper second = Get(api, "s1", true);
                 Assert.True(second.Locked);
                 Assert.Equal(first.LockCookie, second.LockCookie);
 
                 api.ReleaseItem("s1", first.LockCookie);
-                SessionStateItemWrapper2 third = Get(api, "s1", true);
+                SessionStateItemWrapper third = Get(api, "s1", true);
                 Assert.False(third.Locked);
 
                 api.RemoveItem("s1", third.LockCookie);
@@ -85,10 +85,10 @@ namespace StateMirror.Tests
 
                 TestRegistry.Set(Settings.Client.RootKey, Settings.Client.CompressItems, 1);
                 SessionStateStoreAPI compressing = new SessionStateStoreAPI(client);
-                SessionStateItemWrapper2 w = Session("compressed", 20);
+                SessionStateItemWrapper w = Session("compressed", 20);
                 w.IsCompressed = compressing.IsCompressItems;
                 compressing.SetItem("small", w, false);
-                SessionStateItemWrapper2 got = Get(compressing, "small", false);
+                SessionStateItemWrapper got = Get(compressing, "small", false);
                 Assert.True(got.IsCompressed);
                 Assert.Equal("compressed", Value(got));
             }
@@ -155,7 +155,7 @@ namespace StateMirror.Tests
             try
             {
                 SessionStateStoreAPI api = new SessionStateStoreAPI(client);
-                SessionStateItemWrapper2 w = Session("short", 20);
+                SessionStateItemWrapper w = Session("short", 20);
                 w.Timeout = 1000;
                 api.SetItem("short", w, false);
 

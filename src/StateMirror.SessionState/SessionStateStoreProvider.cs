@@ -45,7 +45,7 @@ namespace StateMirror
         void OnRegistryChanged(object sender, EventArgs e)
         {
             // Any value above 0 turns session-end reporting on. The default of 0 leaves it off.
-            _triggerSessionEnd = (int) RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Client", "TriggerSessionEnd", 0) > 0;
+            _triggerSessionEnd = (int) RegistryHelper.GetValue(Settings.Client.RootKey, Settings.Client.TriggerSessionEnd, 0) > 0;
         }
 
         public override void Dispose()
@@ -80,7 +80,7 @@ namespace StateMirror
         {
             SessionStateStoreData data = SessionStateUtility.CreateLegitStoreData(context, null, null, timeout);
             _client.RefreshState();
-            SessionStateItemWrapper2 w = new SessionStateItemWrapper2();
+            SessionStateItemWrapper w = new SessionStateItemWrapper();
             w.InnerObject = data;
             w.IsInitialized = false;
             w.IsCompressed = _api.IsCompressItems;
@@ -93,7 +93,7 @@ namespace StateMirror
         public override void SetAndReleaseItemExclusive(HttpContext context, string id, SessionStateStoreData item, object lockId, bool newItem)
         {
             _client.RefreshState();
-            SessionStateItemWrapper2 w = new SessionStateItemWrapper2();
+            SessionStateItemWrapper w = new SessionStateItemWrapper();
             w.InnerObject = item;
             // A missing lock id is stored as cookie 0.
             w.LockCookie = lockId == null ? 0 : (int)lockId;
@@ -126,12 +126,12 @@ namespace StateMirror
                 return null;
             }
             _client.RefreshState();
-            SessionStateItemWrapper2 w = new SessionStateItemWrapper2();
+            SessionStateItemWrapper w = new SessionStateItemWrapper();
             _api.GetItem(w, id, exclusive);
 
             locked = w.Locked;
             lockAge = TimeSpan.FromTicks(w.LockAge);
-            lockId = (int)w.LockCookie;
+            lockId = w.LockCookie;
             actionFlags = SessionStateActions.None;
             // A locked item returns null. The caller learns of the lock through locked, lockAge
             // and lockId, and can retry or force release.
@@ -272,18 +272,18 @@ namespace StateMirror
             appState.UnLock();
             // Lock id 0 with newItem false overwrites the stored app state on each request. The
             // last request to end wins.
-            this.SetAndReleaseItemExclusive(context, AppStateItemId(context), item, (object)0, false);
+            this.SetAndReleaseItemExclusive(context, AppStateItemId(context), item, 0, false);
         }
     }
 
-    public class SessionStateItemWrapper2 : CommonItemWrapperBase
+    public class SessionStateItemWrapper : CommonItemWrapperBase
     {
-        private SessionStateStoreData _o;
+        private SessionStateStoreData _data;
 
         public override object InnerObject
         {
-            get { return _o; }
-            set { _o = (SessionStateStoreData) value; }
+            get { return _data; }
+            set { _data = (SessionStateStoreData) value; }
         }
 
         public override void SerializeData(Stream stream, bool compress)
@@ -295,7 +295,7 @@ namespace StateMirror
             {
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
-                    SessionStateUtility.Serialize(_o, memoryStream);
+                    SessionStateUtility.Serialize(_data, memoryStream);
                     byte[] bytes = memoryStream.GetBuffer();
                     // leaveOpen is true so disposing the deflater flushes the compressed bytes but
                     // keeps the shared stream usable for the CRC step.
@@ -308,7 +308,7 @@ namespace StateMirror
             }
             else
             {
-                SessionStateUtility.Serialize(_o, stream);
+                SessionStateUtility.Serialize(_data, stream);
             }
             long endPosition = stream.Position;
             // CalculateCrc reads the stream from the start position, so it has to be rewound
@@ -334,17 +334,17 @@ namespace StateMirror
                         }
                         // Rewind so deserialization reads from the first decompressed byte.
                         memoryStream.Position = 0;
-                        _o = SessionStateUtility.Deserialize(memoryStream);
+                        _data = SessionStateUtility.Deserialize(memoryStream);
                     }
                 }
             }
             else
             {
-                _o = SessionStateUtility.Deserialize(stream);
+                _data = SessionStateUtility.Deserialize(stream);
             }
             // Restore the wrapper timeout in milliseconds from the minutes held in the loaded
             // data.
-            Timeout = (uint)(_o.Timeout*1000*60);
+            Timeout = (uint)(_data.Timeout*1000*60);
         }
     }
     
