@@ -1,5 +1,5 @@
 // Stand-in for the Enterprise Library Caching Block, which NuGet does not serve here: only the
-// members that the backing store (002) calls, written from those callers.
+// members that the backing store (src/StateMirror.BackingStore) calls, written from those callers.
 using System;
 using System.Collections;
 using System.IO;

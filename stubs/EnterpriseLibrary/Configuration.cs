@@ -1,4 +1,4 @@
-// Stand-in for the Enterprise Library configuration types that the backing store (002) names.
+// Stand-in for the Enterprise Library configuration types that the backing store (src/StateMirror.BackingStore) names.
 using System;
 
 namespace Microsoft.Practices.EnterpriseLibrary.Common.Configuration

@@ -1,5 +1,5 @@
 // Stand-in for the Enterprise Library Caching Block's expirations: only the members that the
-// backing store (002) calls.
+// backing store (src/StateMirror.BackingStore) calls.
 using System;
 
 namespace Microsoft.Practices.EnterpriseLibrary.Caching.Expirations
