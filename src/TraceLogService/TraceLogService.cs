@@ -11,7 +11,7 @@ namespace StateMirror
 {
 	public class TraceLogService : ServiceBase
 	{		
-		private static int _tracePort = 7128;
+		private static int _tracePort = Settings.Trace.DefaultTracePort;
 
 		private static bool			_isShutDown = false;
 		private static Thread		_listenerThread = null;
@@ -88,11 +88,11 @@ namespace StateMirror
 		protected override void OnStart(string[] args)
 		{
 			// Start trace listener
-			_tracer = new TraceSender("StateMirrorLoggerService", TracerType.File, null, 0, ".", 3);
+			_tracer = new TraceSender("StateMirrorLoggerService", TracerType.Logger, null, 0, ".", Settings.Trace.DefaultTraceLevel);
 			
 			// Start main lister thread
-			_tracePort = (int)RegistryHelper.GetValue(@"SOFTWARE\Lansator\StateMirror\Trace",
-														"TracePort", 7128);
+			_tracePort = (int)RegistryHelper.GetValue(Settings.Trace.RootKey,
+														Settings.Trace.TracePort, Settings.Trace.DefaultTracePort);
 
 			_isShutDown = false;
 
@@ -289,8 +289,8 @@ namespace StateMirror
 				{
 					switch (pktHdr.Command)
 					{
-					case RequestType.TraceMessage:
-					case RequestType.ServerMessage:
+					case RequestType.ClientTrace:
+					case RequestType.ServerTrace:
 						// Get trace message
 						ProcessTraceMsg(conn, pktHdr);
 						break;
@@ -376,16 +376,14 @@ namespace StateMirror
 			trace.Replace('\n', ' ');
 			trace.Replace(',', ';');					
 			
-			string traceString = string.Empty;
-
 			string tracerType = "Server";
-			if (pktHdr.Command == RequestType.TraceMessage)
+			if (pktHdr.Command == RequestType.ClientTrace)
 			{
 				tracerType = "Client";
 			}
 
 			// Fields are right-aligned to widths 7, 36 and 8. Longer values are not cut.
-			traceString = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}, {1,7}, {2,36}, {3,8}, {4}\r\n", 
+			string traceString = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}, {1,7}, {2,36}, {3,8}, {4}\r\n", 
 										DateTime.UtcNow, tracerType, remoteIPEP.ToString(), 
 										PriorityToString(msg.Priority), trace.ToString());
 
@@ -407,27 +405,27 @@ namespace StateMirror
 			// Values other than 1 to 5 and 10 print as "Unknown".
 			switch (priority)
 			{
-			case 1:
+			case (uint)TracePriority.Critical:
 				ret = "Critical";
 				break;
 
-			case 2:
+			case (uint)TracePriority.Error:
 				ret = "Error";
 				break;
 
-			case 3:
+			case (uint)TracePriority.Warning:
 				ret = "Warning";
 				break;
 
-			case 4:
+			case (uint)TracePriority.Info:
 				ret = "Info";
 				break;
 
-			case 5:
+			case (uint)TracePriority.AdvancedInfo:
 				ret = "MoreInfo";
 				break;
 
-			case 10:
+			case (uint)TracePriority.Verbose:
 				ret = "Verbose";
 				break;
 			}
