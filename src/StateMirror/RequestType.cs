@@ -41,8 +41,6 @@ namespace StateMirror
         IsHaveReply      = 201,
         GetReply         = 204,
         GetIdsReply      = 211,
-        GetMultipleReply = 212,
-        // other names of the members above
-        TraceMessage = ClientTrace, ServerMessage = ServerTrace
+        GetMultipleReply = 212
     };
 }

@@ -5,7 +5,6 @@ namespace StateMirror
     /// </summary>
     public enum TracerType
     {
-        Server = 0, Client = 1, Logger = 2,
-        File = Logger
+        Server = 0, Client = 1, Logger = 2
     }
 }
