@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net;
-using StateMirror;
 using StateMirror.MessageProcessing;
 
 namespace StateMirror {
@@ -56,7 +55,7 @@ namespace StateMirror {
 
       /// <summary>
       /// When sendIsHave is false, the caller's checkReq must already carry the servers' answers.
-      /// Only this method's own IsPresent round parses manifests, so freshestRecp and
+      /// Only this method's own IsHave round parses manifests, so freshestRecp and
       /// lockedWrongRecp stay null and the existence and lock checks below never fire.
       /// </summary>
       public SetResult SetItemInternal(string id, CommonItemWrapperBase itemWrapper, bool inStorage, bool sendIsHave, ref Msg checkReq, ref Msg setReq) {
@@ -342,17 +341,17 @@ namespace StateMirror {
             _client.Tracer.Send(TracePriority.Warning, "PrcocessLockedRecp: locked item {0} has been locked for {1} by {2}, lockCookie={3}. Sending Release...",
                id, lockedRecp.Manifest.LockAge, lockedRecp.RemoteIPEP, lockedRecp.Manifest.ExistingLockCookie);
 
-            Msg removeReq = _client.CreateRequest(RequestType.Release);
-            removeReq.AddRecp(lockedRecp);
+            Msg releaseReq = _client.CreateRequest(RequestType.Release);
+            releaseReq.AddRecp(lockedRecp);
 
-            removeReq.DataWriter.Write(id);
-            removeReq.DataWriter.Write(lockedRecp.Manifest.ExistingLockCookie);
+            releaseReq.DataWriter.Write(id);
+            releaseReq.DataWriter.Write(lockedRecp.Manifest.ExistingLockCookie);
 
-            if (_client.RetrySendMsg(removeReq) != SendResult.EverybodyAnswered) {
+            if (_client.RetrySendMsg(releaseReq) != SendResult.EverybodyAnswered) {
                _client.Tracer.Send(TracePriority.Warning, "PrcocessLockedRecp: Release {0} - not all servers answered.", id);
             }
 
-            _client.RecycleRequest(removeReq);
+            _client.RecycleRequest(releaseReq);
          }
 
          // The wrapper shows the existing lock, so the caller gets that server's cookie and lock
@@ -654,7 +653,7 @@ namespace StateMirror {
          }
       }
       /// <summary>
-      /// Builds one entry per item id, listing every server that reported it. The timeout is taken
+      /// Builds one entry per item id, listing every server that reported it. The size is taken
       /// from the first server that reported the item.
       /// </summary>
       public ServerStoreItemInfoCollection LoadAllServerItemsInfo() {
@@ -662,7 +661,7 @@ namespace StateMirror {
          Msg getInfoReq = _client.CreateRequest(RequestType.GetIds);
          _client.AddRecp(getInfoReq, SendFlag.SendToAll);
          _client.RefreshState();
-         SendResult sr = _client.RetrySendMsg(getInfoReq);
+         _client.RetrySendMsg(getInfoReq);
          // The send result is not checked. Servers that returned no data are simply skipped.
          foreach (DictionaryEntry de in getInfoReq.Recipients) {
             MsgRecipient recp = (MsgRecipient)de.Value;
@@ -671,10 +670,10 @@ namespace StateMirror {
                int numItems = reader.ReadInt32();
                for (int i = 0; i < numItems; i++) {
                   string itemId = reader.ReadString();
-                  int itemTimeout = reader.ReadInt32();
+                  int itemSize = reader.ReadInt32();
                   ServerStoreItemInfo itemInfo = coll.FindByItemID(itemId);
                   if (itemInfo == null) {
-                     itemInfo = new ServerStoreItemInfo(itemId, itemTimeout, recp.RemoteIPEP);
+                     itemInfo = new ServerStoreItemInfo(itemId, itemSize, recp.RemoteIPEP);
                      coll.Add(itemInfo);
                   } else {
                      itemInfo.AddServer(recp.RemoteIPEP);
