@@ -28,13 +28,13 @@ namespace StateMirror
             // chosen servers changed under the request; every other result ends the loop at once.
             for (int i = 0; i < RetryAttemptsNumber; i++)
             {
-                Msg requestMsg = null;
-                Msg responseMsg = null;
-                setResult = SetItemInternal(ID, itemWrapper, inStorage, false, ref requestMsg, ref responseMsg);
+                Msg checkReq = null;
+                Msg setReq = null;
+                setResult = SetItemInternal(ID, itemWrapper, inStorage, false, ref checkReq, ref setReq);
                 // Both messages are recycled on every pass, so each retry builds fresh ones in
                 // SetItemInternal.
-                _client.RecycleRequest(requestMsg);
-                _client.RecycleRequest(responseMsg);
+                _client.RecycleRequest(checkReq);
+                _client.RecycleRequest(setReq);
                 if (setResult != SetResult.SelectedServersDied && setResult != SetResult.ItemStolen)
                 {
                     _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:AddItem {0} finished", ID);
@@ -47,7 +47,7 @@ namespace StateMirror
             if (setResult == SetResult.NoServers || setResult == SetResult.InternalError)
             {
                 _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:AddItem {0} finished", ID);
-                throw new StateMirrorException("Could not save cache item to StateMirror servers. Please ensure that at least one of the default StateMirror servers is available.");
+                throw new StateMirrorException(Constants.ErrorMessageCacheSet);
             }
             _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:AddItem {0} finished", ID);
         }
@@ -56,8 +56,8 @@ namespace StateMirror
         {
             _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetItemsCount started");
             // query server to get item count
-            ServerStoreItemInfoCollection itemFaresInfo = LoadAllServerItemsInfo();
-            int returnValue = itemFaresInfo.Count;
+            ServerStoreItemInfoCollection itemsInfo = LoadAllServerItemsInfo();
+            int returnValue = itemsInfo.Count;
 
             // return value
             _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetItemsCount completed. {0} item(s) obtained.", returnValue);
@@ -92,7 +92,7 @@ namespace StateMirror
             _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetItem: {0} completed", id);
             if (getResult == GetResult.NoServers)
             {
-                throw new Exception("Could not get cache item from StateMirror servers. Please ensure that at least one of the default StateMirror servers is available.");
+                throw new Exception(Constants.ErrorMessageCacheGet);
             }
         }
 
@@ -180,7 +180,7 @@ namespace StateMirror
             _client.Tracer.Send(TracePriority.Verbose, "BackingStoreAPI:GetMultipleItems: completed");
             if (returnValue == GetResult.NoServers)
             {
-                throw new StateMirrorException("Could not get cache item from StateMirror servers. Please ensure that at least one of the default StateMirror servers is available.");
+                throw new StateMirrorException(Constants.ErrorMessageCacheGet);
             }
         }
 
@@ -262,7 +262,7 @@ namespace StateMirror
             _client.AddRecp(requestMsg, SendFlag.SendToAll);
 
             requestMsg.DataWriter.Write(ID);
-            // A zero is written after the id as part of the Delete request body.
+            // A zero is written after the id as part of the Remove request body.
             requestMsg.DataWriter.Write(0);
 
             _client.RetrySendMsg(requestMsg);

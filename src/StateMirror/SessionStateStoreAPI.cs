@@ -49,14 +49,14 @@ namespace StateMirror
                 // Check if server config changed and reconnect to new servers if necessary
                 _client.RefreshState();
 
-                Msg request = null;
-                Msg response = null;
-                res = GetItemInternal(itemWrapper, id, exclusive, ref response, ref request);
+                Msg getReq = null;
+                Msg checkReq = null;
+                res = GetItemInternal(itemWrapper, id, exclusive, ref checkReq, ref getReq);
 
                 // Both messages are recycled on every attempt, before the result is checked, so
                 // none is held across a retry.
-                _client.RecycleRequest(response);
-                _client.RecycleRequest(request);
+                _client.RecycleRequest(checkReq);
+                _client.RecycleRequest(getReq);
 
                 if (res != GetResult.SelectedServerDied &&
                     res != GetResult.ItemStolen)
@@ -72,8 +72,7 @@ namespace StateMirror
             // Only NoServers raises an error; other failures, including a second dead server or
             // stolen item, return silently.
             if (res == GetResult.NoServers)
-                throw new Exception(
-                  "Could not retrieve session state. Please ensure that at least one of the default StateMirror servers is available.");
+                throw new Exception(Constants.ErrorMessageSessionRetrive);
         }
 
         public void ReleaseItem(string id, int lockCookie)
@@ -127,12 +126,12 @@ namespace StateMirror
                 // Check if server config changed and reconnect to new servers if necessary
                 _client.RefreshState();
 
-                Msg request = null;
-                Msg response = null;
+                Msg setReq = null;
+                Msg checkReq = null;
                 // The fourth argument is always true here.
-                res = SetItemInternal(id, itemWrapper, inStorage, true, ref response, ref request);
-                _client.RecycleRequest(response);
-                _client.RecycleRequest(request);
+                res = SetItemInternal(id, itemWrapper, inStorage, true, ref checkReq, ref setReq);
+                _client.RecycleRequest(checkReq);
+                _client.RecycleRequest(setReq);
 
                 // Both the dead-servers and stolen-item results lead to one more attempt; every
                 // other result ends the loop.
@@ -147,8 +146,7 @@ namespace StateMirror
 
             // As in GetItem, only an unreachable server set is reported to the caller.
             if (res == SetResult.NoServers)
-                throw new Exception(
-                  "Could not save session state info to StateMirror servers. Please ensure that at least one of the default StateMirror servers is available.");
+                throw new Exception(Constants.ErrorMessageSessionSet);
         }
 
         #endregion Local methods
