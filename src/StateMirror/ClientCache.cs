@@ -15,7 +15,7 @@ namespace StateMirror
         private int _localCacheCleanupPeriod;
         private int _localCacheCapacity;
         private int _localCacheMaxItemStay;
-        private RegistryMonitor _registyMonitor;
+        private RegistryMonitor _registryMonitor;
         
         public ClientCache()
         {
@@ -23,7 +23,7 @@ namespace StateMirror
             _localCacheCleanupTick = new TickSpan();
             // The settings are loaded once here by hand, so the limits are set before any registry
             // change event arrives.
-            _registyMonitor = RegistryMonitor.InitializeRegistryMonitor(OnRegistryChanged);
+            _registryMonitor = RegistryMonitor.InitializeRegistryMonitor(OnRegistryChanged);
             OnRegistryChanged(this, EventArgs.Empty);
         }
 
@@ -32,9 +32,9 @@ namespace StateMirror
             // All values are in ms: cleanup checks every 10000 by default, at most 1024 items are
             // held, and an item stays at most 60000. The casts to int assume the stored values are
             // numbers that fit.
-            _localCacheCleanupPeriod = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Client", "CacheCleanupPeriod", 10000);
-            _localCacheCapacity = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Client", "CacheCapacity", 1024);
-            _localCacheMaxItemStay = (int)RegistryHelper.GetValue("SOFTWARE\\Lansator\\StateMirror\\Client", "CacheMaxItemStay", 60000);
+            _localCacheCleanupPeriod = (int)RegistryHelper.GetValue(Settings.Client.RootKey, Settings.Client.CacheCleanupPeriod, Settings.Client.DefaultLocalCacheCleanupPeriod);
+            _localCacheCapacity = (int)RegistryHelper.GetValue(Settings.Client.RootKey, Settings.Client.CacheCapacity, Settings.Client.DefaultLocalCacheCapacity);
+            _localCacheMaxItemStay = (int)RegistryHelper.GetValue(Settings.Client.RootKey, Settings.Client.CacheMaxItemStay, Settings.Client.DefaultLocalCacheMaxItemStay);
         }        
 
         public int Count

@@ -11,7 +11,7 @@ namespace StateMirror
 
 		private ItemHeader _header;
 
-		private object _o;
+		private object _object;
 
 		public string Id
 		{
@@ -39,11 +39,11 @@ namespace StateMirror
 		public object Object {
 			get
 			{
-				return _o;
+				return _object;
 			}
 			set
 			{
-				_o = value;
+				_object = value;
 			}
 		}
 	}

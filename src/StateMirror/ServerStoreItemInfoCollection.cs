@@ -28,8 +28,8 @@ namespace StateMirror
         /// </summary>
         public ServerStoreItemInfo FindByItemID(string id)
         {
-            SearchByIdPredicate obj = new SearchByIdPredicate(id);
-            return base.Find(obj.Match);
+            SearchByIdPredicate predicate = new SearchByIdPredicate(id);
+            return base.Find(predicate.Match);
         }
 
 
