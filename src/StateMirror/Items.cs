@@ -174,18 +174,18 @@ namespace StateMirror
       return mft;
     }
 
-    public static void Serialize(ItemManifest mft, BinaryWriter r)
+    public static void Serialize(ItemManifest mft, BinaryWriter w)
     {
-      r.Write(mft.Present);
-      r.Write(mft.AlreadyLocked);
-      r.Write(mft.Age);
-      r.Write(mft.ExistingLockCookie);
-      r.Write(mft.LockAge);
-      r.Write(mft.Crc);
-      r.Write(mft.ServerAcceptsItems);
-      r.Write(mft.IsInitialized);
-      r.Write(mft.LoadLevel);
-      r.Write(mft.IsCompressed);
+      w.Write(mft.Present);
+      w.Write(mft.AlreadyLocked);
+      w.Write(mft.Age);
+      w.Write(mft.ExistingLockCookie);
+      w.Write(mft.LockAge);
+      w.Write(mft.Crc);
+      w.Write(mft.ServerAcceptsItems);
+      w.Write(mft.IsInitialized);
+      w.Write(mft.LoadLevel);
+      w.Write(mft.IsCompressed);
     }
 
     /// <summary>Fill the manifest from an item header</summary>
