@@ -843,13 +843,13 @@ public class ClusterServer
             writer.Write( _activeServers.Count + 1 );
             foreach (ServerInfoForServer si in _activeServers.Values)
             {
-                ServerInfoForClient ciOnServer = new ServerInfoForClient( si.VersionHigh, si.VersionLow, si.IPAddress, si.LoadLevel, si.AcceptsItems );
-                ServerInfoForClient.Serialize( ciOnServer, writer );
+                ServerInfoForClient otherServerInfo = new ServerInfoForClient( si.VersionHigh, si.VersionLow, si.IPAddress, si.LoadLevel, si.AcceptsItems );
+                ServerInfoForClient.Serialize( otherServerInfo, writer );
             }
         }
 
-        ServerInfoForClient ci = new ServerInfoForClient( 1, 5, _localIP, _loadLevel, _acceptsItems );
-        ServerInfoForClient.Serialize( ci, writer );
+        ServerInfoForClient localServerInfo = new ServerInfoForClient( (byte)CurrentProtocolVersion.High, (byte)CurrentProtocolVersion.Low, _localIP, _loadLevel, _acceptsItems );
+        ServerInfoForClient.Serialize( localServerInfo, writer );
 
         PacketHeader.FixPacketLength( writer, replyHeader );
 
@@ -1488,7 +1488,7 @@ public class ClusterServer
         PacketHeader header = new PacketHeader(RequestType.ServerHeartBeat, 0);
         PacketHeader.Serialize(header, writer);
 
-        ServerInfo serverInfo = new ServerInfo(1, 5, _localIP, _loadLevel, (uint)(GC.GetTotalMemory(false) / 1024), _acceptsItems, (uint)_itemStore.Count);
+        ServerInfo serverInfo = new ServerInfo((byte)CurrentProtocolVersion.High, (byte)CurrentProtocolVersion.Low, _localIP, _loadLevel, (uint)(GC.GetTotalMemory(false) / 1024), _acceptsItems, (uint)_itemStore.Count);
 
         // enum connections
         lock (_serverConnections)
