@@ -84,8 +84,8 @@ namespace StateMirror
 
             // Try to release the item
             Msg request = _client.CreateRequest(RequestType.Release);
-            // The release goes to the servers and the local cache alike, so the cached copy does
-            // not keep a stale lock.
+            // The release goes to every server that may hold the item, so no copy keeps a stale
+            // lock.
             _client.AddRecp(request, SendFlag.SendToAll);
             request.DataWriter.Write(id);
             request.DataWriter.Write(lockCookie);
@@ -105,7 +105,7 @@ namespace StateMirror
 
             // Try to remove the item
             Msg request = _client.CreateRequest(RequestType.Remove);
-            // Removal also reaches the local cache so it does not keep serving the deleted item.
+            // Removal goes to every server that may hold the item, so no copy is left behind.
             _client.AddRecp(request, SendFlag.SendToAll);
             request.DataWriter.Write(id);
             request.DataWriter.Write(lockCookie);
